@@ -1,0 +1,29 @@
+using Torderio.App.Logging;
+using Torderio.App.Settings;
+using Torderio.App.SmokeTest;
+
+namespace Torderio.App;
+
+/// <summary>
+/// The app's entry point (the XAML compiler's generated Main is disabled): logging and settings
+/// first, then a console switch in <c>args[0]</c>, or the window.
+/// </summary>
+public static class Program
+{
+    [STAThread]
+    public static int Main(string[] args)
+    {
+        AppLogger.Initialize();
+        GlobalSettings.Load();
+
+        switch (args.FirstOrDefault())
+        {
+            case "--trusted-time-smoke-test":
+                return TrustedTimeSmokeTest.Run();
+        }
+
+        AppLogger.Info($"Started with [{string.Join(' ', args)}]");
+        AppLogger.Flush();
+        return 0;
+    }
+}
