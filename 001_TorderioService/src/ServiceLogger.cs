@@ -5,7 +5,7 @@ namespace Torderio.Service;
 
 /// <summary>
 /// The service's log: one file a day, <c>%ProgramData%\Torderio\monitor-yyyyMMdd.log</c> (the app's
-/// support report collects <c>monitor*.log</c>). Thread-safe; never throws.
+/// support report collects <c>monitor*.log</c>). Lines look like the app's log lines. Thread-safe; never throws.
 /// </summary>
 public static class ServiceLogger
 {
@@ -13,13 +13,13 @@ public static class ServiceLogger
     private static StreamWriter? _writer;
     private static string? _path;
 
-    public static void Info(string message) => Write("INF", message);
+    public static void Info(string message) => Write("INFO", message);
 
-    public static void Warning(string message) => Write("WRN", message);
+    public static void Warning(string message) => Write("WARNING", message);
 
-    public static void Error(string message) => Write("ERR", message);
+    public static void Error(string message) => Write("ERROR", message);
 
-    public static void Debug(string message) => Write("DBG", message);
+    public static void Debug(string message) => Write("DEBUG", message);
 
     public static void Flush()
     {
@@ -47,7 +47,7 @@ public static class ServiceLogger
                     _writer = new StreamWriter(new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };
                     _path = path;
                 }
-                _writer.WriteLine($"{now:yyyy-MM-dd HH:mm:ss.fff} [{level}] {message}");
+                _writer.WriteLine($"[{now:yyyy-MM-dd HH:mm:ss.fff}] [{level}] {message}");
             }
             catch { /* logging never throws */ }
         }

@@ -17,8 +17,8 @@ public static class ServiceBrand
     /// </summary>
     public static string ProgramDataDirectory =>
         Environment.GetEnvironmentVariable("NC_DEV_STAGE") == "1"
-        && Environment.GetEnvironmentVariable("NC_PROGRAMDATA_DIR") is { Length: > 0 } dir
-            ? dir
+        && Environment.GetEnvironmentVariable("NC_PROGRAMDATA_DIR") is { } dir && !string.IsNullOrWhiteSpace(dir)
+            ? dir.Trim()
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torderio");
 
     /// <summary>The app exe; the service exe is installed beside it.</summary>
