@@ -2,32 +2,24 @@ extern alias service;
 
 using System.Diagnostics;
 using System.Reflection;
+using Torderio.App.Brand;
 using Torderio.App.KeepAlive;
 using Torderio.App.Updater;
-using Xunit;
 using ProcessLauncher = service::Torderio.Service.ProcessLauncher;
 using ServiceBrand = service::Torderio.Service.Brand.ServiceBrand;
 using UpdateApplier = service::Torderio.Service.Update.UpdateApplier;
 
 namespace Torderio.Tests.Service;
 
-/// <summary>The service and the app, each pointed at one temporary ProgramData (dev stage).</summary>
-[Collection("Environment")]
-public sealed class ServiceTests : IDisposable
+/// <summary>The service and the app share the tests' ProgramData (see TestEnvironment).</summary>
+[Collection("global")]
+public sealed class ServiceTests
 {
-    private readonly string _programData = Directory.CreateTempSubdirectory("torderio-pd-").FullName;
-
     public ServiceTests()
     {
-        Environment.SetEnvironmentVariable("NC_DEV_STAGE", "1");
-        Environment.SetEnvironmentVariable("NC_PROGRAMDATA_DIR", _programData);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("NC_DEV_STAGE", null);
-        Environment.SetEnvironmentVariable("NC_PROGRAMDATA_DIR", null);
-        Directory.Delete(_programData, recursive: true);
+        // Each test starts without a request, result or staged file.
+        var update = Path.Combine(BrandSettings.ProgramDataDirectory, "update");
+        if (Directory.Exists(update)) Directory.Delete(update, recursive: true);
     }
 
     [Fact]
@@ -43,7 +35,7 @@ public sealed class ServiceTests : IDisposable
         Assert.Equal(App("TamperMarkerPath"), ServiceBrand.TamperMarkerFile);
         Assert.Equal(App("UpdateExitMarkerPath"), ServiceBrand.UpdateExitMarkerFile);
         Assert.Equal(App("SessionEndingMarkerPath"), ServiceBrand.SessionEndingMarkerFile((uint)Process.GetCurrentProcess().SessionId));
-        Assert.Equal(Torderio.App.Brand.BrandSettings.ServiceName, ServiceBrand.ServiceName);
+        Assert.Equal(BrandSettings.ServiceName, ServiceBrand.ServiceName);
     }
 
     [Theory]
@@ -94,9 +86,10 @@ public sealed class ServiceTests : IDisposable
         Assert.Contains(reason, refusal);
     }
 
-    private string Installer(string name)
+    private static string Installer(string name)
     {
-        var path = Path.Combine(_programData, name);
+        Directory.CreateDirectory(TestEnvironment.Root);
+        var path = Path.Combine(TestEnvironment.Root, name);
         File.WriteAllBytes(path, [.. Enumerable.Range(0, 4096).Select(i => (byte)i)]);
         return path;
     }
