@@ -76,12 +76,15 @@ public sealed class UpdateApplier
         }
     }
 
+    private static string StagedPath(UpdateHandoff.UpdateRequest request)
+        => Path.Combine(UpdateDirectory, UpdateHandoff.StagingDirectoryName, request.Version, request.FileName);
+
     internal static UpdateHandoff.UpdateRequest? ReadRequest() => UpdateHandoff.ReadJson<UpdateHandoff.UpdateRequest>(RequestPath);
 
     private static async Task ApplyAsync(UpdateHandoff.UpdateRequest request, CancellationToken ct)
     {
         ServiceLogger.Info($"UpdateApplier: request for v{request.Version} {request.FileName} from {request.RequestedBy} at {request.RequestedAtUtc}");
-        var staged = Path.Combine(UpdateDirectory, UpdateHandoff.StagingDirectoryName, request.Version, request.FileName);
+        var staged = StagedPath(request);
         var copy = TakeStagedFile(request, out var refusal);
         // The request is consumed: the app sees it picked up and does not stage it again.
         TryDelete(RequestPath);
@@ -116,7 +119,7 @@ public sealed class UpdateApplier
     /// </summary>
     internal static string? TakeStagedFile(UpdateHandoff.UpdateRequest request, out string refusal)
     {
-        var staged = Path.Combine(UpdateDirectory, UpdateHandoff.StagingDirectoryName, request.Version, request.FileName);
+        var staged = StagedPath(request);
         var copy = Path.Combine(PrivateDirectory, Path.GetFileName(request.FileName));
         try
         {
