@@ -1,3 +1,4 @@
+using Torderio.App.KeepAlive;
 using Torderio.App.Logging;
 using Torderio.App.Settings;
 using Torderio.App.SmokeTest;
@@ -20,6 +21,9 @@ public static class Program
         {
             case "--trusted-time-smoke-test":
                 return TrustedTimeSmokeTest.Run();
+            case "--service-launched":
+                AbnormalStartDetector.WasServiceLaunched = true;
+                break;
         }
 
         AppLogger.Info($"Started with [{string.Join(' ', args)}]");
