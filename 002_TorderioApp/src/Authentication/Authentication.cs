@@ -1,11 +1,8 @@
-using Torderio.App.AppCore;
 using Torderio.App.Backend;
 using Torderio.App.Logging;
-using Torderio.App.Network;
 using Torderio.App.Settings;
 using Torderio.App.Utils;
 using System.Windows;
-using static Torderio.App.AppCore.Globals;
 
 #pragma warning disable IDE1006 // Naming Styles
 namespace Torderio.App.Authentication;

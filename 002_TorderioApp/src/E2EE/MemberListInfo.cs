@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using Torderio.Api;
 
 namespace Torderio.App.E2EE;
 
