@@ -54,12 +54,6 @@ public sealed class BackendServer : IAsyncDisposable
 
     public async ValueTask DisposeAsync() => await _app.DisposeAsync().ConfigureAwait(false);
 
-    /// <summary>An uploaded object, or null.</summary>
-    public byte[]? Stored(string key)
-    {
-        lock (_stored) return _stored.GetValueOrDefault(key);
-    }
-
     private void Map(WebApplication app)
     {
         app.MapPost("/cognito-idp", async (HttpRequest r) => _cognito.UserPool(r.Headers["X-Amz-Target"], await Body(r)));

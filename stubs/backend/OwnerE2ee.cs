@@ -33,9 +33,6 @@ public sealed class OwnerE2ee
     public SignedDeviceList? DeviceList { get; private set; }
     public JsonObject MemberList { get; private set; } = null!;
 
-    /// <summary>The epoch secret the owner keeps to open what devices seal.</summary>
-    public byte[] EpochSeed { get; private set; } = [];
-
     /// <summary>Admission requests by device UUID, the latest per device.</summary>
     public Dictionary<string, Admission> Requests { get; } = new();
 
@@ -90,8 +87,7 @@ public sealed class OwnerE2ee
 
     private void NewEpoch()
     {
-        (byte[] seed, byte[] pk) = SodiumEnvelope.EpochKeypair();
-        EpochSeed = seed;
+        byte[] pk = SodiumEnvelope.EpochKeypair().Pk;
         long version = MemberList is null ? 1 : Translog.GetLong(MemberList["version"]) + 1;
         var memberList = new JsonObject
         {

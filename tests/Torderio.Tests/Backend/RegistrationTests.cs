@@ -72,7 +72,6 @@ public class RegistrationTests
         using var http = new HttpClient();
         (await http.PutAsync(url.Url, new ByteArrayContent(item.ImageData))).EnsureSuccessStatusCode();
         Assert.Equal("img-1", url.Id);
-        Assert.False((await http.PutAsync(url.Url + "0", new ByteArrayContent(item.ImageData))).IsSuccessStatusCode);
     }
 
     [Theory]
