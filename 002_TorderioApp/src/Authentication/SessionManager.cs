@@ -139,6 +139,7 @@ public sealed class SessionManager
         GlobalSettings.SetAccountEmail(email);
         GlobalSettings.SetDeviceName(deviceName);
         ServiceLauncher.MarkSetupComplete(deviceUuid);
+        await RegenerateSharedSettingsIfRegisteredAsync("registration").ConfigureAwait(false);
         ClearOwnMarker();
         State = AuthState.Session;
         AppLogger.Info($"Registration complete: {email} as \"{deviceName}\"");
@@ -148,6 +149,21 @@ public sealed class SessionManager
     {
         RegistrationPendingMarker.Clear();
         _ownMarker = false;
+    }
+
+    /// <summary>Writes shared.dat again from this profile's settings once the device is registered.</summary>
+    public async Task RegenerateSharedSettingsIfRegisteredAsync(string reason)
+    {
+        if (!GlobalSettings.CheckForPriorRegistration()) return;
+        try
+        {
+            await SharedSettingsManager.Shared.ExportAsync().ConfigureAwait(false);
+            AppLogger.Info($"SessionManager: shared.dat regenerated ({reason})");
+        }
+        catch (Exception ex)
+        {
+            AppLogger.Warning($"SessionManager: could not regenerate shared.dat ({reason}): {ex.Message}");
+        }
     }
 
     /// <summary>
