@@ -21,6 +21,8 @@ public static class Program
         {
             case "--trusted-time-smoke-test":
                 return TrustedTimeSmokeTest.Run();
+            case "--safe-mode-smoke-test":
+                return SafeModeSmokeTest.Run();
             case "--write-test-shared-settings":
                 return SharedSettingsSmokeTest.Run(args);
             case "--service-launched":
