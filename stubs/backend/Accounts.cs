@@ -1,7 +1,7 @@
 // Stands in for the account backend's records and its owner-facing actions: owner accounts with
 // their settings and E2EE side, the devices that asked to join each account and the owner's
 // approval, removal and encryption reset. No account has a paid subscription ("premium" is 0)
-// until a caller's own settings change sets one.
+// unless a test's own in-process settings change sets one; the HTTP owner call cannot.
 using System.Text.Json.Nodes;
 
 namespace Torderio.Stubs.Backend;

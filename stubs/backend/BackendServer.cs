@@ -115,7 +115,10 @@ public sealed class BackendServer : IAsyncDisposable
                     case "accounts":
                         Accounts.Account account = Accounts.Create(email, body["e2ee"]?.GetValue<bool>() ?? true);
                         return Results.Json(new JsonObject { ["accountId"] = account.AccountId, ["altAccountId"] = account.AltAccountId });
-                    case "settings": Accounts.ChangeSettings(email, body); break;
+                    case "settings":
+                        body.Remove("premium"); // billing answers unpaid: only a test's own in-process call sets it
+                        Accounts.ChangeSettings(email, body);
+                        break;
                     case "approve": Accounts.Approve(email, deviceUuid); break;
                     case "remove-device": Accounts.RemoveDevice(email, deviceUuid); break;
                     case "reset": Accounts.ResetEncryption(email); break;
