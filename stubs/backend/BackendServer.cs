@@ -3,6 +3,7 @@
 //   /account/...                     the account API, authorised by the device's Cognito id token
 //   /e2ee/...                        the E2EE service, authorised by the token /account/e2e hands out
 //   /storage/...                     presigned upload URLs (HMAC-signed, expiring)
+//   /account/ratings/bucket          website ratings by bucket key (Ratings.cs, from ratings.json)
 //   /owner/...                       what the account owner does on the web app (no authorisation:
 //                                    the stand-in plays the owner)
 using System.Net;
@@ -187,6 +188,10 @@ public sealed class BackendServer : IAsyncDisposable
             case "images/presign":
                 if (known?.Device.Status != "granted") return Message(HttpStatusCode.Forbidden, "Device not found");
                 return Results.Json(new JsonObject { ["images"] = Presign(r, known.Value.Account, deviceUuid!, body["images"] as JsonArray ?? []) });
+
+            case "ratings/bucket":
+                if (known?.Device.Status != "granted") return Message(HttpStatusCode.Forbidden, "Device not found");
+                return Results.Json(Ratings.Bucket(body["key"]?.GetValue<string>() ?? ""));
 
             case "devices/uninstall":
                 if (known is null) return Message(HttpStatusCode.Forbidden, "Device not found");
