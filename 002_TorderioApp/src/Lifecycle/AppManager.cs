@@ -29,6 +29,7 @@ public sealed class AppManager
         new IdleCheckSubscriber(),
         new ProfileStatusSubscriber(),
         new UninstallCheckSubscriber(),
+        new MissingProgramFilesCheckSubscriber(),
         new ServiceHealthCheckSubscriber(),
         new RegistryTamperCheckSubscriber(),
         new SafeModeCheckSubscriber(),
