@@ -5,6 +5,8 @@
 //   /storage/...                     presigned upload URLs (HMAC-signed, expiring)
 //   /owner/...                       what the account owner does on the web app (no authorisation:
 //                                    the stand-in plays the owner)
+//   /updates/...                     the update feed: appcast.xml, files/<name>, and POST release
+//                                    {"version"} to publish one (see Updates.cs)
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -26,6 +28,8 @@ public sealed class BackendServer : IAsyncDisposable
     private readonly Dictionary<string, byte[]> _stored = new();
 
     public Accounts Accounts { get; } = new();
+
+    public Updates Updates { get; } = new();
 
     /// <summary>http://127.0.0.1:port, known once started.</summary>
     public string BaseUrl { get; private set; } = "";
@@ -101,6 +105,23 @@ public sealed class BackendServer : IAsyncDisposable
             await r.Body.CopyToAsync(bytes);
             lock (_stored) _stored[key] = bytes.ToArray();
             return Results.Ok();
+        });
+
+        app.MapGet("/updates/appcast.xml", () => Results.Text(Updates.Appcast(), "application/xml"));
+        app.MapGet("/updates/files/{name}", (string name) => Updates.Find(name) is { } release
+            ? Results.File(release.Bytes, "application/octet-stream")
+            : Message(HttpStatusCode.NotFound, "No such file"));
+        app.MapPost("/updates/release", async (HttpRequest r) =>
+        {
+            try
+            {
+                Updates.Release release = Updates.Publish((await Body(r))["version"]?.GetValue<string>() ?? "");
+                return Results.Json(new JsonObject { ["version"] = release.Version, ["fileName"] = release.FileName, ["length"] = release.Bytes.Length });
+            }
+            catch (InvalidOperationException ex)
+            {
+                return Message(HttpStatusCode.BadRequest, ex.Message);
+            }
         });
 
         app.MapPost("/owner/{action}", async (HttpRequest r, string action) =>

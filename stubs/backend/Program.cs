@@ -7,6 +7,7 @@
 // --owner creates an owner account with its E2EE identity; --owner-without-e2ee one that has not
 // set up encryption yet. More accounts and the owner's actions: POST /owner/{accounts|settings|
 // approve|remove-device|reset} with a JSON body {"email": ..., "deviceUuid": ...}.
+// The update feed starts empty; POST /updates/release {"version": ...} publishes a release.
 namespace Torderio.Stubs.Backend;
 
 public static class Program

@@ -23,12 +23,12 @@ public static class UpdateSmokeTest
       AppUpdater.Shared.StatusChanged += m => outp($"  [{(m.IsError ? "ERR" : " ok")}] {m.Message}");
       AppUpdater.Shared.Initialize();
 
-      UpdateCheckOutcome outcome = await AppUpdater.Shared.CheckAsync(silent: true).ConfigureAwait(false);
+      UpdateCheckOutcome outcome = await AppUpdater.Shared.CheckAsync(userRequested: false).ConfigureAwait(false);
       outp($"outcome: {outcome}");
 
       // These two outcomes leave an update waiting to be installed. The pending request and result
       // are printed so they can be inspected.
-      if (outcome is UpdateCheckOutcome.ReadyToInstallManually or UpdateCheckOutcome.AutoInstallDeclined)
+      if (outcome is UpdateCheckOutcome.Staged or UpdateCheckOutcome.AlreadyStaged)
          PrintHandoff(outp);
 
       return outcome switch
