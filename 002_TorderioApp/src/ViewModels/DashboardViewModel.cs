@@ -17,7 +17,7 @@ using System.Collections.Generic;
 using System.ServiceProcess;
 using System.Threading.Tasks;
 using Windows.Foundation;
-using Windows.System;
+using Launcher = Windows.System.Launcher;
 
 namespace Torderio.App.ViewModels;
 

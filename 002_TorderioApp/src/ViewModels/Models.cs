@@ -1,17 +1,12 @@
 using System.Diagnostics.CodeAnalysis;
 using Windows.Storage;
 using WinRT.Interop;
-using Torderio.App.AppCore;
 using Torderio.App.Authentication;
 using Torderio.App.Backend;
-using Torderio.App.Capturing;
-using Torderio.App.Core;
 using Torderio.App.DataSync;
 using Torderio.App.Lifecycle;
 using Torderio.App.Logging;
 using Torderio.App.Loop;
-using Torderio.App.Network;
-using Torderio.App.Services;
 using Torderio.App.Settings;
 using Torderio.App.Updater;
 using Torderio.App.Utils;

@@ -40,9 +40,6 @@ public sealed partial class DashboardView : Page
     /// </summary>
     private async void OnDeviceRemovedActionBlocked()
     {
-        // A session is currently running; don't interrupt it with a dialog. The actions are
-        // reapplied once the session ends (see DashboardViewModel.ReapplyDeviceSettingsAsync).
-        if (ViewModel.IsSessionActive) return;
         if (_removedDialogOpen) return;
 
         _removedDialogOpen = true;

@@ -1,0 +1,52 @@
+using Torderio.App.KeepAlive;
+using Torderio.App.Logging;
+using Torderio.App.Settings;
+using Torderio.App.Tamper;
+using Torderio.App.Updater;
+using Torderio.App.Utils;
+
+namespace Torderio.App;
+
+/// <summary>
+/// What the app starts on launch, in order. Each step logs its own failures and never throws, so
+/// one that fails leaves the rest running.
+/// </summary>
+internal static class BootSequence
+{
+    public static async Task RunAsync()
+    {
+        // Program.Main has done both already; repeat calls do nothing.
+        AppLogger.Initialize();
+        GlobalSettings.Load();
+        TrustedTime.Initialize();
+        // The machine-wide checks below ask IsPrimary; give the election the same time its other
+        // waiters do.
+        PrimaryInstance.WaitForElection(TimeSpan.FromSeconds(6));
+        AppLogger.Info($"Boot: primary instance = {PrimaryInstance.IsPrimary}");
+
+        ServiceLauncher.InitializeAutoLaunchDefault();
+        ServiceLauncher.RemoveLegacyAutoLaunchRunKey();
+        ServiceLauncher.EnsureKeepAliveServiceRunning();
+        ServiceLauncher.SpawnUserMonitor();
+
+        await AbnormalStartDetector.OnBootAsync().ConfigureAwait(false);
+        await RepeatedKillDetector.OnBootAsync().ConfigureAwait(false);
+
+        await SharedSettingsManager.Shared.ImportAsync().ConfigureAwait(false);
+
+        SharedSettingsFileWatcher.Start();
+        ProgramFileWatcher.Start();
+        UpdateExitMarkerWatcher.Start();
+        UninstallMarkerWatcher.Start();
+
+        AppUpdater.Shared.Initialize();
+        if (!GlobalSettings.GetIsAutoUpdateCheckingDisabled())
+        {
+            _ = AppUpdater.Shared.CheckAsync(userRequested: false);
+        }
+
+        await EventLogClearedDetector.CheckAsync().ConfigureAwait(false);
+
+        // TODO(lifecycle): AppManager and its loop; ShutdownHandler on the exit and session-end events.
+    }
+}
