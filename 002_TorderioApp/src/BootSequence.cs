@@ -1,4 +1,5 @@
 using Torderio.App.KeepAlive;
+using Torderio.App.Lifecycle;
 using Torderio.App.Logging;
 using Torderio.App.Settings;
 using Torderio.App.Tamper;
@@ -47,6 +48,6 @@ internal static class BootSequence
 
         await EventLogClearedDetector.CheckAsync().ConfigureAwait(false);
 
-        // TODO(lifecycle): AppManager and its loop; ShutdownHandler on the exit and session-end events.
+        AppManager.Shared.Start();
     }
 }

@@ -1,3 +1,5 @@
+using Microsoft.UI.Dispatching;
+using Microsoft.UI.Xaml;
 using Torderio.App.KeepAlive;
 using Torderio.App.Logging;
 using Torderio.App.Settings;
@@ -32,6 +34,15 @@ public static class Program
 
         AppLogger.Info($"Started with [{string.Join(' ', args)}]");
         AppLogger.Flush();
+
+        // The WinUI app: its UI thread is this one, with a synchronization context on its queue.
+        WinRT.ComWrappersSupport.InitializeComWrappers();
+        Application.Start(p =>
+        {
+            SynchronizationContext.SetSynchronizationContext(
+                new DispatcherQueueSynchronizationContext(DispatcherQueue.GetForCurrentThread()));
+            _ = new App();
+        });
         return 0;
     }
 }
