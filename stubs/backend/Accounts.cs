@@ -17,6 +17,7 @@ public sealed class Accounts
         public JsonObject? ResetMarker { get; set; }
         public Dictionary<string, Device> Devices { get; } = new();
         public JsonArray Actions { get; } = new();
+        public Support.AccountSupport Support { get; } = new();
 
         public JsonObject Settings { get; } = new()
         {
@@ -146,7 +147,7 @@ public sealed class Accounts
             JsonObject answer = (JsonObject)account.Settings.DeepClone();
             answer.Remove("premium");
             answer["deleted"] = device.Status == "removed";
-            answer["logRequest"] = null;
+            answer["logRequest"] = account.Support.Latest?.Mirror();
             var e2ee = new JsonObject { ["identityVersion"] = account.E2ee?.IdentityVersion };
             // A reset removes the account's announce URL.
             if (account.ResetMarker is { } marker)

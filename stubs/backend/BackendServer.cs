@@ -3,6 +3,7 @@
 //   /account/...                     the account API, authorised by the device's Cognito id token
 //   /e2ee/...                        the E2EE service, authorised by the token /account/e2e hands out
 //   /storage/...                     presigned upload URLs (HMAC-signed, expiring)
+//   /support                         the support service (see Support.cs), authorised like the account API
 //   /owner/...                       what the account owner does on the web app (no authorisation:
 //                                    the stand-in plays the owner)
 using System.Net;
@@ -27,12 +28,17 @@ public sealed class BackendServer : IAsyncDisposable
 
     public Accounts Accounts { get; } = new();
 
+    /// <summary>The support service's side, for the owner's calls.</summary>
+    public Support Support { get; }
+
     /// <summary>http://127.0.0.1:port, known once started.</summary>
     public string BaseUrl { get; private set; } = "";
 
     private BackendServer(int port)
     {
         _cognito = new Cognito(_tokens);
+        Support = new Support(key => UploadUrl(key, DateTimeOffset.UtcNow.Add(UploadUrlLifetime).ToUnixTimeMilliseconds()),
+            key => { lock (_stored) return _stored.GetValueOrDefault(key); });
         WebApplicationBuilder builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
@@ -70,6 +76,21 @@ public sealed class BackendServer : IAsyncDisposable
             if (deviceUuid is not null && user.Attributes.GetValueOrDefault("custom:deviceUUID") != deviceUuid)
                 return Message(HttpStatusCode.Forbidden, "Device not found");
             lock (Accounts.Gate) return Account(route, r, body, deviceUuid);
+        });
+
+        app.MapPost("/support", async (HttpRequest r) =>
+        {
+            Cognito.User? user = _cognito.UserOf(r.Headers.Authorization.ToString().Replace("Bearer ", ""));
+            if (user is null) return Message(HttpStatusCode.Unauthorized, "Unauthorized");
+            JsonObject body = await Body(r);
+            lock (Accounts.Gate)
+            {
+                // A device that asked to join may already write to support; a refused or removed one may not.
+                if (Accounts.FindDevice(user.Attributes.GetValueOrDefault("custom:deviceUUID")) is not { } known
+                    || known.Device.Status is "rejected" or "removed")
+                    return Message(HttpStatusCode.Forbidden, "Device not found");
+                return Support.Handle(known.Account, known.Device, body);
+            }
         });
 
         app.MapGet("/e2ee/{document}", (HttpRequest r, string document) =>
@@ -119,6 +140,17 @@ public sealed class BackendServer : IAsyncDisposable
                     case "approve": Accounts.Approve(email, deviceUuid); break;
                     case "remove-device": Accounts.RemoveDevice(email, deviceUuid); break;
                     case "reset": Accounts.ResetEncryption(email); break;
+                    case "log-request":
+                        lock (Accounts.Gate)
+                        {
+                            Accounts.Account owner = Accounts.Find(email) ?? throw new KeyNotFoundException($"no account {email}");
+                            Accounts.Device device = owner.Devices.GetValueOrDefault(deviceUuid) ?? throw new KeyNotFoundException($"no device {deviceUuid} on {email}");
+                            return Results.Json(Support.RequestLogs(owner, device, body));
+                        }
+                    case "log-request-vectors":
+                        string path = body["path"]?.GetValue<string>() ?? throw new InvalidOperationException("path is required");
+                        await File.WriteAllTextAsync(path, Support.Vectors().ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+                        return Results.Json(new JsonObject { ["path"] = Path.GetFullPath(path) });
                     default: return Message(HttpStatusCode.NotFound, "Unknown owner action");
                 }
                 return Results.Json(new JsonObject());
@@ -229,7 +261,7 @@ public sealed class BackendServer : IAsyncDisposable
     private JsonArray Presign(HttpRequest r, Accounts.Account account, string deviceUuid, JsonArray images)
     {
         long expiresAt = DateTimeOffset.UtcNow.Add(UploadUrlLifetime).ToUnixTimeMilliseconds();
-        string UrlFor(string key) => $"{BaseUrl}/storage/{key}?expires={expiresAt}&sig={UploadSignature(key, expiresAt)}";
+        string UrlFor(string key) => UploadUrl(key, expiresAt);
         var answer = new JsonArray();
         foreach (string id in images.Select(i => i?["id"]?.GetValue<string>()).OfType<string>())
         {
@@ -245,6 +277,8 @@ public sealed class BackendServer : IAsyncDisposable
         return answer;
     }
 
+    private string UploadUrl(string key, long expiresAt) => $"{BaseUrl}/storage/{key}?expires={expiresAt}&sig={UploadSignature(key, expiresAt)}";
+
     private string UploadSignature(string key, long expires)
         => Convert.ToHexStringLower(HMACSHA256.HashData(_storageKey, Encoding.UTF8.GetBytes($"{key}\n{expires}")));
 
@@ -254,6 +288,6 @@ public sealed class BackendServer : IAsyncDisposable
         return (string.IsNullOrWhiteSpace(text) ? null : JsonNode.Parse(text)) as JsonObject ?? new JsonObject();
     }
 
-    private static IResult Message(HttpStatusCode status, string message)
+    internal static IResult Message(HttpStatusCode status, string message)
         => Results.Json(new JsonObject { ["message"] = message }, statusCode: (int)status);
 }

@@ -57,6 +57,13 @@ public sealed class OwnerE2ee
         Publish(devices);
     }
 
+    /// <summary>The JCS canonical of a device-logs request and the owner's signature over it.</summary>
+    public (string Canonical, string Sig) SignLogRequest(JsonObject value)
+    {
+        string canonical = Jcs.CanonicalizeToString(value);
+        return (canonical, Support.Sign(canonical, _identity.PrivateKey));
+    }
+
     /// <summary>Tombstones a device and moves the account to a new epoch key it never learns.</summary>
     public void Revoke(string devSignPk)
     {

@@ -1,12 +1,13 @@
-// Stand-in for the account backend, its Cognito sign-in service, the E2EE service and presigned
-// storage, as one ASP.NET Core server on 127.0.0.1 (routes: BackendServer.cs). It keeps real state
+// Stand-in for the account backend, its Cognito sign-in service, the E2EE service, the support
+// service and presigned storage, as one ASP.NET Core server on 127.0.0.1 (routes: BackendServer.cs). It keeps real state
 // in memory for as long as it runs and plays the account owner's side.
 //
 //   dotnet run --project stubs/backend -- <port> [--owner <email>]... [--owner-without-e2ee <email>]...
 //
 // --owner creates an owner account with its E2EE identity; --owner-without-e2ee one that has not
 // set up encryption yet. More accounts and the owner's actions: POST /owner/{accounts|settings|
-// approve|remove-device|reset} with a JSON body {"email": ..., "deviceUuid": ...}.
+// approve|remove-device|reset|log-request|log-request-vectors} with a JSON body {"email": ...,
+// "deviceUuid": ...}.
 namespace Torderio.Stubs.Backend;
 
 public static class Program

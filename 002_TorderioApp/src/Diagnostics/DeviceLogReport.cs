@@ -77,7 +77,7 @@ public static class DeviceLogReport
     static extern int GetSystemMetrics(int index);
 
     /// <summary>Assembles the report as UTF-8 bytes within <see cref="BudgetBytes"/>.</summary>
-    public static async Task<byte[]> BuildAsync(string requestId, CancellationToken ct = default)
+    public static async Task<byte[]> BuildAsync(string? requestId = null, CancellationToken ct = default)
     {
         // Both the manifest and the Summary section use this single instant, so their collection
         // times agree exactly.
@@ -214,7 +214,7 @@ public static class DeviceLogReport
 
     // ---- manifest --------------------------------------------------------
 
-    static JsonObject Manifest(string requestId, string reportId, DateTimeOffset now, IReadOnlyList<ProfileLogs> profiles)
+    static JsonObject Manifest(string? requestId, string reportId, DateTimeOffset now, IReadOnlyList<ProfileLogs> profiles)
     {
         var profileArr = new JsonArray();
         foreach (var p in profiles)

@@ -61,7 +61,7 @@ public sealed class RefreshSettingsSubscriber : LoopSubscriber
         }
 
         // E2EE key refresh, primary instance only. While a log request is
-        // pending the request key is not cleared on a not-ready device.
+        // pending the refresh is a full one, so the flow below gets its verdict.
         try
         {
             // Returning here ends the method, so a secondary instance also skips the device-logs
@@ -72,10 +72,10 @@ public sealed class RefreshSettingsSubscriber : LoopSubscriber
                     "RefreshSettings: secondary instance — E2EE key refresh left to the primary");
                 return;
             }
-            // The request key may be cleared on a not-ready device only when no log request is
-            // pending.
+            // The advertised head may stand in for the e2ee service only when no log request is
+            // pending: the flow acts only on a refresh that reached Refreshed.
             await E2EEManager.Shared.RefreshKeysAsync(
-                ct, clearRequestKeyOnDeviceNotReady: !E2EEManager.Shared.HasRequestedLogRequest)
+                ct, useAdvertisedHead: !E2EEManager.Shared.HasRequestedLogRequest)
                 .ConfigureAwait(false);
         }
         catch (Exception ex)
