@@ -3,9 +3,12 @@
 //   /account/...                     the account API, authorised by the device's Cognito id token
 //   /e2ee/...                        the E2EE service, authorised by the token /account/e2e hands out
 //   /storage/...                     presigned upload URLs (HMAC-signed, expiring)
+//   /account/ratings/bucket          website ratings by bucket key (Ratings.cs, from ratings.json)
 //   /support                         the support service (see Support.cs), authorised like the account API
 //   /owner/...                       what the account owner does on the web app (no authorisation:
 //                                    the stand-in plays the owner)
+//   /updates/...                     the update feed: appcast.xml, files/<name>, and POST release
+//                                    {"version"} to publish one (see Updates.cs)
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -30,6 +33,8 @@ public sealed class BackendServer : IAsyncDisposable
 
     /// <summary>The support service's side, for the owner's calls.</summary>
     public Support Support { get; }
+
+    public Updates Updates { get; } = new();
 
     /// <summary>http://127.0.0.1:port, known once started.</summary>
     public string BaseUrl { get; private set; } = "";
@@ -124,6 +129,23 @@ public sealed class BackendServer : IAsyncDisposable
             return Results.Ok();
         });
 
+        app.MapGet("/updates/appcast.xml", () => Results.Text(Updates.Appcast(), "application/xml"));
+        app.MapGet("/updates/files/{name}", (string name) => Updates.Find(name) is { } release
+            ? Results.File(release.Bytes, "application/octet-stream")
+            : Message(HttpStatusCode.NotFound, "No such file"));
+        app.MapPost("/updates/release", async (HttpRequest r) =>
+        {
+            try
+            {
+                Updates.Release release = Updates.Publish((await Body(r))["version"]?.GetValue<string>() ?? "");
+                return Results.Json(new JsonObject { ["version"] = release.Version, ["fileName"] = release.FileName, ["length"] = release.Bytes.Length });
+            }
+            catch (InvalidOperationException ex)
+            {
+                return Message(HttpStatusCode.BadRequest, ex.Message);
+            }
+        });
+
         app.MapPost("/owner/{action}", async (HttpRequest r, string action) =>
         {
             JsonObject body = await Body(r);
@@ -136,7 +158,10 @@ public sealed class BackendServer : IAsyncDisposable
                     case "accounts":
                         Accounts.Account account = Accounts.Create(email, body["e2ee"]?.GetValue<bool>() ?? true);
                         return Results.Json(new JsonObject { ["accountId"] = account.AccountId, ["altAccountId"] = account.AltAccountId });
-                    case "settings": Accounts.ChangeSettings(email, body); break;
+                    case "settings":
+                        body.Remove("premium"); // billing answers unpaid: only a test's own in-process call sets it
+                        Accounts.ChangeSettings(email, body);
+                        break;
                     case "approve": Accounts.Approve(email, deviceUuid); break;
                     case "remove-device": Accounts.RemoveDevice(email, deviceUuid); break;
                     case "reset": Accounts.ResetEncryption(email); break;
@@ -219,6 +244,10 @@ public sealed class BackendServer : IAsyncDisposable
             case "images/presign":
                 if (known?.Device.Status != "granted") return Message(HttpStatusCode.Forbidden, "Device not found");
                 return Results.Json(new JsonObject { ["images"] = Presign(r, known.Value.Account, deviceUuid!, body["images"] as JsonArray ?? []) });
+
+            case "ratings/bucket":
+                if (known?.Device.Status != "granted") return Message(HttpStatusCode.Forbidden, "Device not found");
+                return Results.Json(Ratings.Bucket(body["key"]?.GetValue<string>() ?? ""));
 
             case "devices/uninstall":
                 if (known is null) return Message(HttpStatusCode.Forbidden, "Device not found");

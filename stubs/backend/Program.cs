@@ -8,6 +8,7 @@
 // set up encryption yet. More accounts and the owner's actions: POST /owner/{accounts|settings|
 // approve|remove-device|reset|log-request|log-request-vectors} with a JSON body {"email": ...,
 // "deviceUuid": ...}.
+// The update feed starts empty; POST /updates/release {"version": ...} publishes a release.
 namespace Torderio.Stubs.Backend;
 
 public static class Program
