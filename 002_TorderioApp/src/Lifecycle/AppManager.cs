@@ -33,6 +33,7 @@ public sealed class AppManager
         new ServiceHealthCheckSubscriber(),
         new RegistryTamperCheckSubscriber(),
         new SafeModeCheckSubscriber(),
+        new RefreshSettingsSubscriber(),
     ];
 
     /// <summary>
