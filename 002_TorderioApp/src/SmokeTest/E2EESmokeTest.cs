@@ -6,6 +6,7 @@ using Torderio.App.Backend;
 using Torderio.App.Backend.Wire;
 using Torderio.App.DataSync;
 using Torderio.App.E2EE;
+using Torderio.App.Loop.Subscribers;
 using Torderio.App.Settings;
 using Torderio.App.Utils;
 
@@ -225,9 +226,26 @@ public static partial class E2EESmokeTest
    // One run of the settings-refresh cycle the app's loop runs every 15 minutes: the account GET
    // (feeding the E2EE adverts), the key refresh and the device-logs request flow.
    //
-   public static Task<int> RunTickAsync(Action<string> outp, Func<string, int> fail)
+   public static async Task<int> RunTickAsync(Action<string> outp, Func<string, int> fail)
    {
-      return Task.FromResult(fail("e2ee-tick needs the settings-refresh loop subscriber, which is not in this build yet"));
+      // The subscriber passes silently over an unregistered device.
+      if (SessionManager.Shared.State != AuthState.Session)
+         return fail("This device is not registered (e2ee-enroll).");
+      // Only the primary instance refreshes keys; the election is decided first, as the loop does.
+      PrimaryInstance.WaitForElection(TimeSpan.FromSeconds(6));
+      outp($"primary instance: {PrimaryInstance.IsPrimary}");
+
+      await new RefreshSettingsSubscriber().Action(CancellationToken.None).ConfigureAwait(false);
+
+      E2EEManager m = E2EEManager.Shared;
+      KeyStoreState s = E2EEKeyStore.Shared.State;
+      outp($"key refresh: {m.LastRefresh} epoch={s.KeyEpoch?.ToString() ?? "none"} head seq={s.TranslogHead?.Seq.ToString() ?? "none"} activeDevices={s.ActiveDeviceCount} uploadsHeld={m.UploadsHeld}");
+      outp($"log request: {LogRequest.Parse(m.LogRequestMirror)?.ToString() ?? "none"}");
+      outp($"result: {LogRequestFlow.Shared.LastResult}");
+      outp($"detail: {LogRequestFlow.Shared.LastDetail ?? "-"}");
+      return m.LastRefresh == E2EEManager.RefreshOutcome.Failed || LogRequestFlow.Shared.LastResult == LogRequestFlow.Result.Failed
+         ? fail("the refresh cycle failed (the app log says why)")
+         : 0;
    }
 
    /// <summary>This device's enrollment request, or null when it has none (404).</summary>
