@@ -21,6 +21,8 @@ public static class Program
 
         switch (args.FirstOrDefault())
         {
+            case "--smoke-test":
+                return SmokeTestRunner.Run(args);
             case "--trusted-time-smoke-test":
                 return TrustedTimeSmokeTest.Run();
             case "--safe-mode-smoke-test":

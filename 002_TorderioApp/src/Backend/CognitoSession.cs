@@ -57,6 +57,7 @@ public sealed class CognitoSession
         GlobalSettings.SetUsername(username);
         GlobalSettings.SetPassword(password);
         GlobalSettings.SetDeviceUUID(deviceUuid);
+        GlobalSettings.SetAccountEmail(email);
         AppLogger.Info($"Cognito: signed up device account {username} (deviceUUID {deviceUuid})");
         await SignInAsync(username, password).ConfigureAwait(false);
     }
