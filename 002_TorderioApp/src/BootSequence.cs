@@ -1,3 +1,4 @@
+using Torderio.App.DataSync;
 using Torderio.App.KeepAlive;
 using Torderio.App.Lifecycle;
 using Torderio.App.Logging;
@@ -19,6 +20,7 @@ internal static class BootSequence
         // Program.Main has done both already; repeat calls do nothing.
         AppLogger.Initialize();
         GlobalSettings.Load();
+        AppDb.EnsureCreated();
         TrustedTime.Initialize();
         // The machine-wide checks below ask IsPrimary; give the election the same time its other
         // waiters do.
