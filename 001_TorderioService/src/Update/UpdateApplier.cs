@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.Versioning;
-using System.Security.Cryptography;
 using Torderio.App.Updater;
 using Torderio.Service.Brand;
 
@@ -29,6 +28,9 @@ public sealed class UpdateApplier
 
     private static string RequestPath => Path.Combine(UpdateDirectory, UpdateHandoff.RequestFileName);
 
+    /// <summary>The request whose msiexec runs; it outlives a service process the MSI stops mid-install.</summary>
+    private static string InstallingPath => Path.Combine(UpdateDirectory, "installing.json");
+
     /// <summary>The service's temp folder: for LocalSystem, <c>%SystemRoot%\SystemTemp</c> (GetTempPath2), which users cannot write.</summary>
     private static string PrivateDirectory => Path.Combine(Path.GetTempPath(), "TorderioUpdate");
 
@@ -55,7 +57,13 @@ public sealed class UpdateApplier
     private static async Task RunAsync(CancellationToken ct)
     {
         // No install runs in a fresh service process: markers left by one the last process started
-        // (the MSI replaces this service while installing) are retired.
+        // (the MSI replaces this service while installing) are retired, and its result is the
+        // version now running.
+        if (UpdateHandoff.ReadJson<UpdateHandoff.UpdateRequest>(InstallingPath) is { } interrupted)
+        {
+            var running = typeof(UpdateApplier).Assembly.GetName().Version!.ToString(3);
+            WriteResult(interrupted.Version, interrupted.Version == running, -1, $"the service restarted during the install; now running v{running}");
+        }
         ClearMarkers();
         ServiceLogger.Info("UpdateApplier: watching " + RequestPath);
         while (!ct.IsCancellationRequested)
@@ -96,6 +104,7 @@ public sealed class UpdateApplier
         {
             if (copy is not null)
             {
+                UpdateHandoff.WriteJson(InstallingPath, request);
                 outcome = await InstallAsync(copy, ct).ConfigureAwait(false);
             }
         }
@@ -107,10 +116,15 @@ public sealed class UpdateApplier
         {
             if (copy is not null) TryDelete(copy);
         }
-        var (ok, exitCode, message) = outcome;
-        var result = new UpdateHandoff.UpdateResult(request.Version, ok, exitCode, DateTime.UtcNow.ToString("O"), message);
+        WriteResult(request.Version, outcome.Ok, outcome.ExitCode, outcome.Message);
+    }
+
+    private static void WriteResult(string version, bool ok, int exitCode, string message)
+    {
+        var result = new UpdateHandoff.UpdateResult(version, ok, exitCode, DateTime.UtcNow.ToString("O"), message);
         UpdateHandoff.WriteJson(Path.Combine(UpdateDirectory, UpdateHandoff.ResultFileName), result);
-        ServiceLogger.Info($"UpdateApplier: v{request.Version} ok={ok} exit={exitCode}: {message}");
+        TryDelete(InstallingPath);
+        ServiceLogger.Info($"UpdateApplier: v{version} ok={ok} exit={exitCode}: {message}");
     }
 
     /// <summary>
@@ -132,9 +146,7 @@ public sealed class UpdateApplier
             }
             else
             {
-                string sha256;
-                using (var stream = File.OpenRead(copy))
-                    sha256 = Convert.ToHexStringLower(SHA256.HashData(stream));
+                string sha256 = UpdateHandoff.Sha256Of(copy);
                 refusal = string.Equals(sha256, request.Sha256, StringComparison.OrdinalIgnoreCase)
                     ? ""
                     : $"staged file SHA-256 {sha256} does not match the request's {request.Sha256}";

@@ -22,6 +22,13 @@ public static partial class UpdateHandoff
     /// <summary>Written by the service when an install attempt ends; <see cref="CompletedAtUtc"/> is round-trip ("O") UTC.</summary>
     public sealed record UpdateResult(string Version, bool Ok, int ExitCode, string CompletedAtUtc, string Message);
 
+    /// <summary>The request's hash of a file: SHA-256, lowercase hex.</summary>
+    internal static string Sha256Of(string path)
+    {
+        using var stream = File.OpenRead(path);
+        return Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(stream));
+    }
+
     /// <summary>The file's record, or null when it is missing or unreadable.</summary>
     internal static T? ReadJson<T>(string path) where T : class
     {

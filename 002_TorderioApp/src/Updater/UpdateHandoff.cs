@@ -1,5 +1,4 @@
 using System.IO;
-using System.Security.Cryptography;
 using Torderio.App.Brand;
 using Torderio.App.Logging;
 using Torderio.App.Settings;
@@ -61,9 +60,7 @@ public static partial class UpdateHandoff
         var staged = Path.Combine(dir, fileName);
         File.Copy(path, staged, overwrite: true);
 
-        string sha256;
-        using (var stream = File.OpenRead(staged))
-            sha256 = Convert.ToHexStringLower(SHA256.HashData(stream));
+        string sha256 = Sha256Of(staged);
         var request = new UpdateRequest(version, fileName, new FileInfo(staged).Length, sha256,
             DateTime.UtcNow.ToString("O"), Environment.UserDomainName + "\\" + Environment.UserName);
         WriteJson(RequestPath, request);

@@ -2,6 +2,7 @@ extern alias service;
 
 using System.Diagnostics;
 using System.Reflection;
+using System.Text.Json;
 using Torderio.App.Brand;
 using Torderio.App.KeepAlive;
 using Torderio.App.Updater;
@@ -67,6 +68,23 @@ public sealed class ServiceTests
         Assert.StartsWith("installer signature not trusted", result.Message);
         Assert.False(UpdateHandoff.IsRequestPending("2.0.0"));
         Assert.False(File.Exists(Path.Combine(UpdateHandoff.StagingDirectory, "2.0.0", "Torderio-2.0.0.msi")));
+    }
+
+    [Fact]
+    public async Task An_install_the_msi_ended_the_service_in_is_answered_by_the_next_service_start()
+    {
+        string installing = Path.Combine(Path.GetDirectoryName(UpdateHandoff.StagingDirectory)!, "installing.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(installing)!);
+        File.WriteAllText(installing, JsonSerializer.Serialize(new UpdateHandoff.UpdateRequest("1.0.0", "Torderio-1.0.0.msi", 1, "00", "", "app")));
+
+        var applier = new UpdateApplier();
+        applier.Start();
+        for (var deadline = DateTime.UtcNow.AddSeconds(20); UpdateHandoff.ReadResult() is null && DateTime.UtcNow < deadline;)
+            await Task.Delay(100);
+        applier.Stop();
+
+        Assert.True(UpdateHandoff.ReadResult() is { Version: "1.0.0", Ok: true }); // the service now runs v1.0.0
+        Assert.False(File.Exists(installing));
     }
 
     [Theory]
