@@ -22,6 +22,7 @@ public partial class App : Application
     /// <summary>The window procedure placed in front of the window's own, kept alive with the app.</summary>
     private WndProc? _sessionEndProc;
     private IntPtr _windowProc;
+    private bool _realExitReported;
 
     public App()
     {
@@ -48,7 +49,10 @@ public partial class App : Application
         MainWindow = window;
 
         // The exit and the end of the Windows session reach ShutdownHandler.
-        window.Closed += (_, _) => ShutdownHandler.OnRealExit();
+        window.Closed += (_, _) =>
+        {
+            if (!_realExitReported) ShutdownHandler.OnRealExit();
+        };
         _sessionEndProc = OnWindowMessage;
         _windowProc = SetWindowLongPtrW(WindowNative.GetWindowHandle(window), GWLP_WNDPROC,
             Marshal.GetFunctionPointerForDelegate(_sessionEndProc));
@@ -62,6 +66,8 @@ public partial class App : Application
 
     private void RealExit()
     {
+        // Exit() may close the window too; the exit is reported once.
+        _realExitReported = true;
         ShutdownHandler.OnRealExit();
         Exit();
     }

@@ -40,8 +40,12 @@ public sealed class SessionManager
 
     public event Action<RegistrationPendingInfo?>? SharedRegistrationPendingChanged;
 
-    /// <summary>Back to the sign-in entry point.</summary>
-    public void ShowInitialization() => State = AuthState.Initialization;
+    /// <summary>Back to the sign-in entry point; a registration this process was waiting on is given up.</summary>
+    public void ShowInitialization()
+    {
+        State = AuthState.Initialization;
+        if (_ownMarker) ClearOwnMarker();
+    }
 
     /// <summary>The registration step; watches for another Windows account's registration while it shows.</summary>
     public void ShowRegistration()
@@ -90,9 +94,11 @@ public sealed class SessionManager
             ClearOwnMarker();
             throw;
         }
+        bool alreadyWaiting = State == AuthState.AwaitingVerification;
         State = AuthState.AwaitingVerification;
         AppLogger.Info($"Registration: device add requested for {email} as \"{deviceName}\" — waiting for the account owner");
-        _ = Task.Run(() => AwaitApprovalAsync(email, deviceName, deviceUuid));
+        // A second Register while waiting re-sends the request; the one poller already running finishes it.
+        if (!alreadyWaiting) _ = Task.Run(() => AwaitApprovalAsync(email, deviceName, deviceUuid));
     }
 
     private async Task AwaitApprovalAsync(string email, string deviceName, string deviceUuid)
@@ -125,7 +131,7 @@ public sealed class SessionManager
 
     /// <summary>The owner approved: adopt the account's settings and E2EE keys, then mark setup done
     /// for the service.</summary>
-    private async Task CompleteRegistrationAsync(string email, string deviceName, string deviceUuid)
+    internal async Task CompleteRegistrationAsync(string email, string deviceName, string deviceUuid)
     {
         // Settings first: they carry the E2EE account id and the reset/head adverts enrollment reads.
         await RefreshAccountSettingsAsync().ConfigureAwait(false);
