@@ -61,7 +61,7 @@ public sealed class OwnerE2ee
     public (string Canonical, string Sig) SignLogRequest(JsonObject value)
     {
         string canonical = Jcs.CanonicalizeToString(value);
-        return (canonical, Support.Sign(canonical, _identity.PrivateKey));
+        return (canonical, LogRequest.Sign(canonical, _identity.PrivateKey));
     }
 
     /// <summary>Tombstones a device and moves the account to a new epoch key it never learns.</summary>

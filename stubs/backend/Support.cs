@@ -5,22 +5,17 @@
 // and reject answers. One POST endpoint; the body's "action" says what is asked, "deviceUuid" is
 // the device's transport id (its UUID or its E2EE deviceId).
 using System.Net;
-using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using Sodium;
 using Torderio.App.E2EE;
+using LogRequestFormat = Torderio.App.E2EE.LogRequest;
 
 namespace Torderio.Stubs.Backend;
 
 public sealed class Support
 {
-    /// <summary>Largest report the service takes (25 MiB).</summary>
-    public const long MaxReportBytes = 25L * 1024 * 1024;
-
     /// <summary>Log uploads a device may start by itself per UTC day.</summary>
     public const int DailyUploadLimit = 5;
-
-    public const string LogRequestKind = "device-logs-to-ticket";
 
     public sealed class Ticket
     {
@@ -96,7 +91,7 @@ public sealed class Support
         string transportId = Str(body, "deviceUuid") ?? "";
         DeviceListEntry? entry = account.E2ee?.DeviceList?.Devices.FirstOrDefault(d => d.DevSignPk == device.DevSignPk && d.RevokedAt is null);
         if (transportId != device.Uuid && transportId != entry?.DeviceId)
-            return Message(HttpStatusCode.Forbidden, "Device not found");
+            return BackendServer.Message(HttpStatusCode.Forbidden, "Device not found");
         switch (action)
         {
             case "list_tickets":
@@ -112,13 +107,13 @@ public sealed class Support
             {
                 string fileName = Str(body, "filename") ?? "";
                 long size = Long(body, "size") ?? 0;
-                if (fileName.Length == 0 || Str(body, "contentType") != "text/plain" || size is < 1 or > MaxReportBytes)
-                    return Message(HttpStatusCode.BadRequest, "A text/plain file of 1 byte to 25 MB with a name is required");
+                if (fileName.Length == 0 || Str(body, "contentType") != "text/plain" || size is < 1 or > LogRequestFormat.MaxUploadBytes)
+                    return BackendServer.Message(HttpStatusCode.BadRequest, "A text/plain file of 1 byte to 25 MB with a name is required");
                 if (Str(body, "createdAt") is { } createdAt && Open(records, createdAt) is null)
-                    return Message(HttpStatusCode.NotFound, "No such open ticket");
+                    return BackendServer.Message(HttpStatusCode.NotFound, "No such open ticket");
                 var day = (device.Uuid, DateTime.UtcNow.ToString("yyyy-MM-dd"));
                 if (records.UploadsPerDay.GetValueOrDefault(day) >= DailyUploadLimit)
-                    return Message(HttpStatusCode.TooManyRequests, $"Daily limit reached: {DailyUploadLimit} log uploads a day");
+                    return BackendServer.Message(HttpStatusCode.TooManyRequests, $"Daily limit reached: {DailyUploadLimit} log uploads a day");
                 records.UploadsPerDay[day] = records.UploadsPerDay.GetValueOrDefault(day) + 1;
                 string id = Guid.NewGuid().ToString();
                 var upload = new Upload { Id = id, Key = $"support/{account.AltAccountId}/{id}/{Uri.EscapeDataString(fileName)}", DeviceUuid = device.Uuid, FileName = fileName, Size = size };
@@ -143,7 +138,7 @@ public sealed class Support
                 return DeviceLogs(account, entry, body, action);
 
             default:
-                return Message(HttpStatusCode.BadRequest, $"Unknown action {action}");
+                return BackendServer.Message(HttpStatusCode.BadRequest, $"Unknown action {action}");
         }
     }
 
@@ -153,21 +148,21 @@ public sealed class Support
         AccountSupport records = account.Support;
         string text = Str(body, "message")?.Trim() ?? "";
         Ticket? ticket = newTicket ? null : Open(records, Str(body, "createdAt") ?? "");
-        if (newTicket && text.Length == 0) return Message(HttpStatusCode.BadRequest, "A new ticket needs a description");
-        if (!newTicket && ticket is null) return Message(HttpStatusCode.NotFound, "No such open ticket");
+        if (newTicket && text.Length == 0) return BackendServer.Message(HttpStatusCode.BadRequest, "A new ticket needs a description");
+        if (!newTicket && ticket is null) return BackendServer.Message(HttpStatusCode.NotFound, "No such open ticket");
 
         var attached = new JsonArray();
         bool attested = false;
         foreach (JsonObject attachment in (body["attachments"] as JsonArray ?? []).OfType<JsonObject>())
         {
             if (records.Uploads.GetValueOrDefault(Str(attachment, "id") ?? "") is not { Attached: false } upload || upload.DeviceUuid != device.Uuid)
-                return Message(HttpStatusCode.BadRequest, "Unknown attachment");
+                return BackendServer.Message(HttpStatusCode.BadRequest, "Unknown attachment");
             if (_stored(upload.Key) is not { } bytes || bytes.Length != upload.Size)
-                return Message(HttpStatusCode.Conflict, "The attachment was not uploaded");
+                return BackendServer.Message(HttpStatusCode.Conflict, "The attachment was not uploaded");
             if (attachment["attestation"] is JsonObject attestation)
             {
                 // The device signs the account, its own id, the report's hash and size.
-                string sha256 = Convert.ToHexStringLower(SHA256.HashData(bytes));
+                string sha256 = LogRequestFormat.Sha256Hex(bytes);
                 string canonical = Jcs.CanonicalizeToString(new JsonObject
                 {
                     ["accountId"] = account.AltAccountId,
@@ -178,8 +173,8 @@ public sealed class Support
                     ["ts"] = Long(attestation, "ts"),
                 });
                 if (entry is null || Str(attestation, "deviceId") != entry.DeviceId || Str(attestation, "sha256") != sha256
-                    || Long(attestation, "size") != bytes.Length || !Verifies(canonical, Str(attestation, "devSig"), entry.DevSignPk))
-                    return Message(HttpStatusCode.BadRequest, "The attestation does not verify");
+                    || Long(attestation, "size") != bytes.Length || !LogRequestFormat.VerifySignature(canonical, Str(attestation, "devSig"), entry.DevSignPk))
+                    return BackendServer.Message(HttpStatusCode.BadRequest, "The attestation does not verify");
                 attested = true;
             }
             upload.Attached = true;
@@ -209,14 +204,14 @@ public sealed class Support
     /// <summary>The device's signed answers to an owner's request.</summary>
     private IResult DeviceLogs(Accounts.Account account, DeviceListEntry? entry, JsonObject body, string action)
     {
-        if (entry is null) return Message(HttpStatusCode.Forbidden, "Device not on the account's device list");
+        if (entry is null) return BackendServer.Message(HttpStatusCode.Forbidden, "Device not on the account's device list");
         if (account.Support.LogRequests.GetValueOrDefault(Str(body, "requestId") ?? "") is not { } request
             || request.DeviceId != entry.DeviceId || request.Ticket != Str(body, "ticket") || Str(body, "accountId") != account.AltAccountId)
-            return Message(HttpStatusCode.NotFound, "No such device-logs request for this device");
+            return BackendServer.Message(HttpStatusCode.NotFound, "No such device-logs request for this device");
         // An expired request takes no upload, but the device's signed refusal of it still lands.
         bool expired = request.ExpiresAt <= DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         if (request.State is "completed" or "rejected" || (expired && action != "device_logs_reject"))
-            return Message(HttpStatusCode.Gone, $"The request is already finished ({(expired ? "expired" : request.State)})");
+            return BackendServer.Message(HttpStatusCode.Gone, $"The request is already finished ({(expired ? "expired" : request.State)})");
 
         var signed = new JsonObject
         {
@@ -228,23 +223,23 @@ public sealed class Support
         if (action == "device_logs_reject") signed["reason"] = Str(body, "reason");
         else signed["size"] = Long(body, "size");
         if (action == "device_logs_complete") signed["sha256"] = Str(body, "sha256");
-        if (!Verifies(Jcs.CanonicalizeToString(signed), Str(body, "devSig"), entry.DevSignPk))
-            return Message(HttpStatusCode.Forbidden, "The device signature does not verify");
+        if (!LogRequestFormat.VerifySignature(Jcs.CanonicalizeToString(signed), Str(body, "devSig"), entry.DevSignPk))
+            return BackendServer.Message(HttpStatusCode.Forbidden, "The device signature does not verify");
 
         Ticket? ticket = account.Support.Tickets.FirstOrDefault(t => t.CreatedAt == request.Ticket);
         switch (action)
         {
             case "device_logs_upload_url":
-                if (Long(body, "size") is not (>= 1 and <= MaxReportBytes)) return Message(HttpStatusCode.BadRequest, "The report must be 1 byte to 25 MB");
+                if (Long(body, "size") is not (>= 1 and <= LogRequestFormat.MaxUploadBytes)) return BackendServer.Message(HttpStatusCode.BadRequest, "The report must be 1 byte to 25 MB");
                 request.State = "uploading";
                 request.UploadKey = $"support/{account.AltAccountId}/requests/{request.RequestId}/{Guid.NewGuid():N}.txt";
                 return Results.Json(new JsonObject { ["uploadUrl"] = _presign(request.UploadKey) });
 
             case "device_logs_complete":
                 if (request.UploadKey is null || _stored(request.UploadKey) is not { } bytes)
-                    return Message(HttpStatusCode.Conflict, "Nothing was uploaded for this request");
-                if (bytes.Length != Long(body, "size") || Convert.ToHexStringLower(SHA256.HashData(bytes)) != Str(body, "sha256"))
-                    return Message(HttpStatusCode.Conflict, "The uploaded report does not match the signed hash and size");
+                    return BackendServer.Message(HttpStatusCode.Conflict, "Nothing was uploaded for this request");
+                if (bytes.Length != Long(body, "size") || LogRequestFormat.Sha256Hex(bytes) != Str(body, "sha256"))
+                    return BackendServer.Message(HttpStatusCode.Conflict, "The uploaded report does not match the signed hash and size");
                 request.State = "completed";
                 string attachmentId = Guid.NewGuid().ToString();
                 ticket?.Messages.Add(new JsonObject { ["from"] = "device", ["requestId"] = request.RequestId, ["attachments"] = new JsonArray(new JsonObject { ["id"] = attachmentId, ["size"] = bytes.Length, ["attested"] = true }), ["at"] = Stamp() });
@@ -275,7 +270,7 @@ public sealed class Support
         long requestedAt = Long(options, "requestedAt") ?? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         var value = new JsonObject
         {
-            ["kind"] = LogRequestKind,
+            ["kind"] = LogRequestFormat.Kind,
             ["accountId"] = account.AltAccountId,
             ["deviceId"] = entry.DeviceId,
             ["requestId"] = Guid.NewGuid().ToString(),
@@ -308,10 +303,10 @@ public sealed class Support
         const string requestId = "a3c1e6f0-2b4d-4e8a-9c7f-1d5b3a2e0f64";
         const long requestedAt = 1767225600000;  // 2026-01-01T00:00:00Z
         const long ts = requestedAt + 60_000;
-        string sha256 = Convert.ToHexStringLower(SHA256.HashData("device logs vector report\n"u8));
+        string sha256 = LogRequestFormat.Sha256Hex("device logs vector report\n"u8.ToArray());
         var value = new JsonObject
         {
-            ["kind"] = LogRequestKind, ["accountId"] = accountId, ["deviceId"] = deviceId, ["requestId"] = requestId,
+            ["kind"] = LogRequestFormat.Kind, ["accountId"] = accountId, ["deviceId"] = deviceId, ["requestId"] = requestId,
             ["requestedAt"] = requestedAt, ["expiresAt"] = requestedAt + 86_400_000, ["ticket"] = "2025-12-31T23:58:00.000Z",
         };
         string canonical = Jcs.CanonicalizeToString(value);
@@ -319,7 +314,7 @@ public sealed class Support
         JsonObject Write(JsonObject inputs)
         {
             string c = Jcs.CanonicalizeToString(inputs);
-            return new JsonObject { ["action"] = inputs["action"]!.DeepClone(), ["inputs"] = inputs, ["canonical"] = c, ["devSig"] = Sign(c, device.PrivateKey) };
+            return new JsonObject { ["action"] = inputs["action"]!.DeepClone(), ["inputs"] = inputs, ["canonical"] = c, ["devSig"] = LogRequestFormat.Sign(c, device.PrivateKey) };
         }
         return new JsonObject
         {
@@ -327,30 +322,13 @@ public sealed class Support
             ["version"] = 1,
             ["ownerKey"] = new JsonObject { ["signPk"] = Convert.ToBase64String(owner.PublicKey), ["signSk"] = Convert.ToBase64String(owner.PrivateKey) },
             ["deviceKey"] = new JsonObject { ["signPk"] = Convert.ToBase64String(device.PublicKey), ["signSk"] = Convert.ToBase64String(device.PrivateKey) },
-            ["request"] = new JsonObject { ["value"] = value, ["canonical"] = canonical, ["sig"] = Sign(canonical, owner.PrivateKey) },
+            ["request"] = new JsonObject { ["value"] = value, ["canonical"] = canonical, ["sig"] = LogRequestFormat.Sign(canonical, owner.PrivateKey) },
             ["deviceWrites"] = new JsonArray(
                 Write(new JsonObject { ["accountId"] = accountId, ["action"] = "upload", ["requestId"] = requestId, ["size"] = 1234, ["ts"] = ts }),
                 Write(new JsonObject { ["accountId"] = accountId, ["action"] = "complete", ["requestId"] = requestId, ["sha256"] = sha256, ["size"] = 1234, ["ts"] = ts + 1000 }),
                 Write(new JsonObject { ["accountId"] = accountId, ["action"] = "reject", ["reason"] = "stale", ["requestId"] = requestId, ["ts"] = ts + 2000 }),
                 Write(new JsonObject { ["accountId"] = accountId, ["action"] = "attest", ["deviceId"] = deviceId, ["sha256"] = sha256, ["size"] = 1234, ["ts"] = ts + 3000 })),
         };
-    }
-
-    public static string Sign(string canonical, byte[] sk)
-        => Convert.ToBase64String(PublicKeyAuth.SignDetached(System.Text.Encoding.UTF8.GetBytes(canonical), sk));
-
-    private static bool Verifies(string canonical, string? sigB64, string pkB64)
-    {
-        try
-        {
-            byte[] sig = Convert.FromBase64String(sigB64 ?? ""), pk = Convert.FromBase64String(pkB64);
-            return sig.Length == PublicKeyAuth.SignatureBytes && pk.Length == PublicKeyAuth.PublicKeyBytes
-                && PublicKeyAuth.VerifyDetached(sig, System.Text.Encoding.UTF8.GetBytes(canonical), pk);
-        }
-        catch (FormatException)
-        {
-            return false;
-        }
     }
 
     private static Ticket? Open(AccountSupport records, string createdAt)
@@ -376,5 +354,4 @@ public sealed class Support
         return v.TryGetValue(out System.Text.Json.JsonElement e) && e.TryGetInt64(out long p) ? p : null;
     }
 
-    private static IResult Message(HttpStatusCode status, string message) => BackendServer.Message(status, message);
 }

@@ -2,7 +2,6 @@ namespace Torderio.App.SmokeTest;
 
 using System.Text;
 using System.Text.Json.Nodes;
-using Torderio.App.Authentication;
 using Torderio.App.Backend;
 using Torderio.App.Diagnostics;
 using Torderio.App.E2EE;
@@ -149,28 +148,16 @@ public static class DeviceLogsSmokeTest
    }
 
    //
-   // One pass of the owner-requested logs flow as the refresh tick runs it: the account GET (which
-   // carries the owner's request), a full key refresh, then the flow. Exit 0 unless the tick failed.
+   // One pass of the owner-requested logs flow as the refresh tick runs it (the e2ee-tick cycle: the
+   // account GET carrying the owner's request, the key refresh, then the flow), and the upload it
+   // left pending, if any.
    //
    public static async Task<int> RunTickAsync(Action<string> outp, Func<string, int> fail)
    {
-      if (!await CognitoSession.Shared.TryEnsureSignedInAsync().ConfigureAwait(false))
-         return fail("not signed in and no stored credentials");
-
-      AccountRefreshOutcome account = await SessionManager.Shared.RefreshAccountSettingsAsync().ConfigureAwait(false);
-      outp($"account refresh: {account}");
-      await E2EEManager.Shared.RefreshKeysAsync().ConfigureAwait(false);
-      outp($"key refresh: {E2EEManager.Shared.LastRefresh}");
-
-      JsonObject? mirror = E2EEManager.Shared.LogRequestMirror;
-      outp($"log request: {LogRequest.Parse(mirror)?.ToString() ?? "none"}");
-      LogRequestFlow.Result result = await LogRequestFlow.Shared.TickAsync(mirror).ConfigureAwait(false);
-      outp($"result: {result}");
-      outp($"detail: {LogRequestFlow.Shared.LastDetail ?? "-"}");
+      int code = await E2EESmokeTest.RunTickAsync(outp, fail).ConfigureAwait(false);
       PendingLogUpload? pending = E2EEKeyStore.Shared.State.PendingLogUpload;
       outp($"pending upload: {(pending is null ? "none" : pending.RequestId + "@" + pending.Stage)}");
-
-      return result == LogRequestFlow.Result.Failed ? fail("the device-logs tick failed") : 0;
+      return code;
    }
 
    //

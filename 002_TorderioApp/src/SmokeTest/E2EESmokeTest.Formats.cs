@@ -627,7 +627,7 @@ public static partial class E2EESmokeTest
       {
          ["requestId"] = "req-1",
          ["canonical"] = canonical,
-         ["sig"] = B64(PublicKeyAuth.SignDetached(Encoding.UTF8.GetBytes(canonical), (signer ?? a.Owner).PrivateKey)),
+         ["sig"] = LogRequest.Sign(canonical, (signer ?? a.Owner).PrivateKey),
          ["state"] = LogRequest.StateRequested,
       };
    }
@@ -685,5 +685,4 @@ public static partial class E2EESmokeTest
       catch (Exception e) { return containing is null || e.Message.Contains(containing, StringComparison.Ordinal); }
    }
 
-   private static bool Throws<T>(Func<T> act, string? containing = null) => Throws(() => { act(); }, containing);
 }

@@ -88,19 +88,9 @@ public static partial class E2EESmokeTest
          await Task.Delay(TimeSpan.FromSeconds(5)).ConfigureAwait(false);
       }
 
-      if (await SessionManager.Shared.RefreshAccountSettingsAsync().ConfigureAwait(false) == AccountRefreshOutcome.DeviceRemoved)
-         return fail("This device was removed from the account.");
-      string accountId = GlobalSettings.GetAltAccountId() ?? throw new InvalidOperationException("The account has no E2EE account id.");
-      SignedDeviceList deviceList = await AwsCommunicator.Shared.GetDeviceListAsync(email, default).ConfigureAwait(false)
-         ?? throw new InvalidOperationException("The account serves no device list.");
-      JsonObject memberList = await AwsCommunicator.Shared.GetMemberListRawAsync(email, default).ConfigureAwait(false)
-         ?? throw new InvalidOperationException("The account serves no member list.");
-      await E2EEManager.Shared.CompleteEnrollmentAsync(deviceList, memberList, accountId, email).ConfigureAwait(false);
-
-      // The device now counts as registered for the app's loop.
-      GlobalSettings.SetAccountEmail(email);
-      if (GlobalSettings.GetDeviceName() is null)
-         GlobalSettings.SetDeviceName(SmokeDeviceName);
+      // As registration completes: settings, then the verified lists and keys; the device then counts
+      // as registered for the app's loop.
+      await SessionManager.Shared.CompleteRegistrationAsync(email, GlobalSettings.GetDeviceName() ?? SmokeDeviceName, deviceUuid).ConfigureAwait(false);
 
       KeyStoreState s = E2EEKeyStore.Shared.State;
       outp($"enrolled: accountId={s.AccountId} deviceId={s.DeviceId} epoch={s.KeyEpoch} head seq={s.TranslogHead?.Seq} devices={s.ActiveDeviceCount}");

@@ -39,13 +39,8 @@ public static class PrimaryInstance
         }
 
         // Secondary instances take over when the primary exits.
-        while (true)
+        while (CrossSessionMutex.TryHold(mutex, TimeSpan.FromSeconds(5)) is null)
         {
-            try
-            {
-                if (mutex.WaitOne(TimeSpan.FromSeconds(5))) break;
-            }
-            catch (AbandonedMutexException) { break; }
             Elected.Set();
         }
         _isPrimary = true;
