@@ -10,16 +10,14 @@ using Torderio.App.Utils;
 namespace Torderio.App;
 
 /// <summary>
-/// What the app starts on launch, in order. Each step logs its own failures and never throws, so
-/// one that fails leaves the rest running.
+/// What the app starts on launch, in order, after Program.Main has started the logger and loaded the
+/// settings. Each step logs its own failures, so one that fails leaves the rest running; only a
+/// database that cannot be built stops the boot.
 /// </summary>
 internal static class BootSequence
 {
     public static async Task RunAsync()
     {
-        // Program.Main has done both already; repeat calls do nothing.
-        AppLogger.Initialize();
-        GlobalSettings.Load();
         AppDb.EnsureCreated();
         TrustedTime.Initialize();
         // The machine-wide checks below ask IsPrimary; give the election the same time its other

@@ -12,25 +12,14 @@ public sealed class Ed25519Checker : ISignatureVerifier
     internal static string? PublicKeyForTesting { get; set; }
 
     private readonly byte[]? _publicKey;
-    private readonly bool _readInChunks;
-    private readonly int _chunkSize;
 
     /// <param name="mode">How much is checked; the one mode here checks every download.</param>
     /// <param name="publicKey">The base64 Ed25519 public key.</param>
-    /// <param name="publicKeyFile">A file holding the base64 key (beside the program unless rooted), read
-    /// only when <paramref name="publicKey"/> is blank.</param>
-    /// <param name="readInChunks">Read the download in pieces of <paramref name="chunkSize"/> bytes rather
-    /// than in one call.</param>
-    public Ed25519Checker(SecurityMode mode, string? publicKey, string? publicKeyFile = null, bool readInChunks = false, int chunkSize = 4096)
+    /// <param name="publicKeyFile">Not read: the app always gives the key itself.</param>
+    /// <param name="readInChunks">Not used: the download is read in one call.</param>
+    public Ed25519Checker(SecurityMode mode, string? publicKey, string? publicKeyFile, bool readInChunks, int chunkSize)
     {
-        if (string.IsNullOrWhiteSpace(publicKey) && !string.IsNullOrWhiteSpace(publicKeyFile))
-        {
-            var file = Path.Combine(AppContext.BaseDirectory, publicKeyFile);
-            publicKey = File.Exists(file) ? File.ReadAllText(file) : null;
-        }
         _publicKey = string.IsNullOrWhiteSpace(publicKey) ? null : Convert.FromBase64String(publicKey.Trim());
-        _readInChunks = readInChunks;
-        _chunkSize = chunkSize;
     }
 
     /// <summary>
@@ -44,18 +33,6 @@ public sealed class Ed25519Checker : ISignatureVerifier
         {
             return false;
         }
-        return PublicKeyAuth.VerifyDetached(Convert.FromBase64String(signature.Trim()), ReadFile(path), key);
-    }
-
-    private byte[] ReadFile(string path)
-    {
-        if (!_readInChunks)
-        {
-            return File.ReadAllBytes(path);
-        }
-        using var file = File.OpenRead(path);
-        using var bytes = new MemoryStream();
-        file.CopyTo(bytes, _chunkSize);
-        return bytes.ToArray();
+        return PublicKeyAuth.VerifyDetached(Convert.FromBase64String(signature.Trim()), File.ReadAllBytes(path), key);
     }
 }

@@ -36,8 +36,8 @@ public sealed class SparkleUpdater : IDisposable
 
     public bool ShouldKillParentProcessWhenStartingInstaller { get; set; }
 
-    /// <summary>When true, a file name the server gives (Content-Disposition) replaces the URL's.</summary>
-    public bool CheckServerFileName { get; set; } = true;
+    /// <summary>The download keeps the URL's file name; the app turns the server's name off.</summary>
+    public bool CheckServerFileName { get; set; }
 
     /// <summary>Folder downloads are written to; the system's temporary folder when null.</summary>
     public string? TmpDownloadFilePath { get; set; }
@@ -85,22 +85,7 @@ public sealed class SparkleUpdater : IDisposable
             Log("could not read the appcast {0}: {1}", AppCastUrl, ex.Message);
             return new UpdateInfo(UpdateStatus.CouldNotDetermine, []);
         }
-        configuration.LastCheckTime = DateTime.UtcNow;
-        configuration.Save();
-
-        var newer = new List<(Version Version, AppCastItem Item)>();
-        foreach (var item in items)
-        {
-            if (!Version.TryParse(item.Version, out var version))
-            {
-                Log("appcast item with unreadable version '{0}' left out", item.Version ?? "");
-            }
-            else if (version > installed)
-            {
-                newer.Add((version, item));
-            }
-        }
-        var updates = newer.OrderByDescending(n => n.Version).Select(n => n.Item).ToList();
+        var updates = items.Where(i => Version.TryParse(i.Version, out var version) && version > installed).ToList();
         Log("appcast {0}: {1} release(s), {2} newer than {3}", AppCastUrl, items.Count, updates.Count, installed);
         if (updates.Count == 0)
         {
@@ -130,10 +115,6 @@ public sealed class SparkleUpdater : IDisposable
             Directory.CreateDirectory(directory);
             using var response = await _http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
-            if (CheckServerFileName && response.Content.Headers.ContentDisposition?.FileName is { } serverName)
-            {
-                path = Path.Combine(directory, FileName(serverName.Trim('"')));
-            }
             DownloadStarted?.Invoke(item, path);
             await using var file = File.Create(path);
             await response.Content.CopyToAsync(file, ct).ConfigureAwait(false);

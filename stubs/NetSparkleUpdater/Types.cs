@@ -78,12 +78,7 @@ namespace NetSparkleUpdater.Interfaces
     /// <summary>The running program's metadata; <see cref="AssemblyVersion"/> is what releases are compared with.</summary>
     public interface IAssemblyAccessor
     {
-        string? AssemblyTitle { get; }
         string? AssemblyVersion { get; }
-        string? AssemblyDescription { get; }
-        string? AssemblyProduct { get; }
-        string? AssemblyCopyright { get; }
-        string? AssemblyCompany { get; }
     }
 
     /// <summary>Checks a downloaded file against the signature the appcast gives for it.</summary>

@@ -17,17 +17,8 @@ public sealed class MainLoop
     public MainLoop(IEnumerable<LoopSubscriber> subscribers, Func<bool>? isPrimary = null)
     {
         _subscribers = subscribers.ToList();
-        _isPrimary = isPrimary ?? IsPrimaryOnceElected;
-    }
-
-    /// <summary>
-    /// At start the election may still be under way; waiting for it (as UninstallHandler does)
-    /// keeps the first machine-scoped ticks from being skipped for a whole period.
-    /// </summary>
-    private static bool IsPrimaryOnceElected()
-    {
-        PrimaryInstance.WaitForElection(TimeSpan.FromSeconds(6));
-        return PrimaryInstance.IsPrimary;
+        // The boot waits for the election before it starts the loop.
+        _isPrimary = isPrimary ?? (() => PrimaryInstance.IsPrimary);
     }
 
     /// <summary>Completes once <paramref name="ct"/> is cancelled and every subscriber has stopped.</summary>

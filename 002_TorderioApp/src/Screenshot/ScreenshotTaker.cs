@@ -10,5 +10,5 @@ public static class ScreenshotTaker
     /// Windows of other processes that hide themselves from screen capture (display affinity) as of
     /// the latest capture: empty when none, null while no capture has looked yet.
     /// </summary>
-    public static IReadOnlyList<string>? LatestAffinityOffenders { get; private set; }
+    public static IReadOnlyList<string>? LatestAffinityOffenders { get; }
 }
