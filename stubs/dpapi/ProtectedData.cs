@@ -1,8 +1,9 @@
 // Stand-in for System.Security.Cryptography.ProtectedData (the Windows DPAPI package, which throws
 // off Windows), compiled into Linux builds only. Real authenticated encryption: AES-256-GCM with a
-// random key kept in one key file per scope (CurrentUser: LocalApplicationData, LocalMachine:
-// CommonApplicationData), the optional entropy bound in as associated data, so a wrong entropy or
-// another scope's key fails to unprotect as DPAPI does.
+// random key kept in one key file per scope in the app's own folders (CurrentUser:
+// BrandSettings.LocalAppDataDirectory, LocalMachine: BrandSettings.ProgramDataDirectory, so a
+// dev-stage run keeps them in the folders it was given), the optional entropy bound in as
+// associated data, so a wrong entropy or another scope's key fails to unprotect as DPAPI does.
 namespace System.Security.Cryptography;
 
 public enum DataProtectionScope
@@ -40,9 +41,9 @@ public static class ProtectedData
 
     private static byte[] Key(DataProtectionScope scope)
     {
-        var folder = Environment.GetFolderPath(scope == DataProtectionScope.LocalMachine
-            ? Environment.SpecialFolder.CommonApplicationData
-            : Environment.SpecialFolder.LocalApplicationData);
+        var folder = scope == DataProtectionScope.LocalMachine
+            ? Torderio.App.Brand.BrandSettings.ProgramDataDirectory
+            : Torderio.App.Brand.BrandSettings.LocalAppDataDirectory;
         var path = IO.Path.Combine(folder, ".dpapi-standin", scope + ".key");
         lock (Gate)
         {

@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 namespace Torderio.Tests;
 
 /// <summary>
-/// Points the app's folders at a fresh temporary tree (dev stage) before any test touches them,
+/// Points the app's folders at a fresh temporary tree (the Debug build is dev stage) before any test touches them,
 /// the way a developer's run does.
 /// </summary>
 internal static class TestEnvironment
@@ -13,7 +13,6 @@ internal static class TestEnvironment
     [ModuleInitializer]
     internal static void Init()
     {
-        Environment.SetEnvironmentVariable("NC_DEV_STAGE", "1");
         Environment.SetEnvironmentVariable("NC_PROGRAMDATA_DIR", Path.Combine(Root, "ProgramData"));
         Environment.SetEnvironmentVariable("NC_LOCALAPPDATA_DIR", Path.Combine(Root, "LocalAppData"));
     }

@@ -12,14 +12,22 @@ public static class ServiceBrand
     public const string ServiceName = "TorderioService";
 
     /// <summary>
-    /// <c>%ProgramData%\Torderio</c>. A dev stage (<c>NC_DEV_STAGE=1</c>) may move it with
-    /// <c>NC_PROGRAMDATA_DIR</c>, as the app's BrandSettings does.
+    /// <c>%ProgramData%\Torderio</c>. A dev-stage (Debug) build may move it with
+    /// <c>NC_PROGRAMDATA_DIR</c>, as the app's BrandSettings does; a Release build ignores it.
     /// </summary>
     public static string ProgramDataDirectory =>
-        Environment.GetEnvironmentVariable("NC_DEV_STAGE") == "1"
+        IsDevStage
         && Environment.GetEnvironmentVariable("NC_PROGRAMDATA_DIR") is { } dir && !string.IsNullOrWhiteSpace(dir)
             ? dir.Trim()
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torderio");
+
+    /// <summary>Decided when the service is built: a Debug build is dev stage, a Release build is production.</summary>
+    private static bool IsDevStage =>
+#if DEBUG
+        true;
+#else
+        false;
+#endif
 
     /// <summary>The app exe; the service exe is installed beside it.</summary>
     public static string ExecutablePath => Path.Combine(AppContext.BaseDirectory, "Torderio.App.exe");

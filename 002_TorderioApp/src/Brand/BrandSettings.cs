@@ -1,10 +1,10 @@
 namespace Torderio.App.Brand;
 
 /// <summary>
-/// Product identity, folders and links. Dev stage (<c>NC_DEV_STAGE=1</c>) lets
+/// Product identity, folders and links. Dev stage (a Debug build) lets
 /// <c>NC_PROGRAMDATA_DIR</c>, <c>NC_LOCALAPPDATA_DIR</c> and <c>NC_DEV_PROFILE_DIR</c> move the
 /// folders, read the way <see cref="Updater.UpdateFeed"/> reads its feed override; a production
-/// install ignores them.
+/// install (a Release build) ignores them.
 /// </summary>
 public static class BrandSettings
 {
@@ -30,7 +30,13 @@ public static class BrandSettings
     public static string VersionDisplay => AssemblyVersion.ToString(3);
     public static string BuildNumber => Math.Max(AssemblyVersion.Revision, 0).ToString();
 
-    public static bool IsDevStage => Environment.GetEnvironmentVariable("NC_DEV_STAGE") == "1";
+    /// <summary>Decided when the program is built: a Debug build is dev stage, a Release build is production.</summary>
+    public static bool IsDevStage =>
+#if DEBUG
+        true;
+#else
+        false;
+#endif
 
     public static string InstallDirectory => AppContext.BaseDirectory;
     public static string ServiceExePath => Path.Combine(InstallDirectory, "Torderio.Service.exe");
