@@ -39,6 +39,7 @@ internal static class BootSequence
         ProgramFileWatcher.Start();
         UpdateExitMarkerWatcher.Start();
         UninstallMarkerWatcher.Start();
+        ClockChangeMonitor.Start();
 
         AppUpdater.Shared.Initialize();
         if (!GlobalSettings.GetIsAutoUpdateCheckingDisabled())

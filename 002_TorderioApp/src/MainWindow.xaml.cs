@@ -53,6 +53,9 @@ public sealed partial class MainWindow : Window
         {
             RootFrame.Navigate(page);
         }
+        // Back at Initialization (Cancel on registration): as on launch, the device goes on to a
+        // fresh registration form, which the next tick shows.
+        if (_shownState == AuthState.Initialization) SessionManager.Shared.ShowRegistration();
     }
 
     /// <summary>

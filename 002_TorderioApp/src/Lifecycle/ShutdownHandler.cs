@@ -15,6 +15,7 @@ public static class ShutdownHandler
     private static readonly TimeSpan TamperBudget = TimeSpan.FromSeconds(5);
 
     private static volatile bool _tamperSuppressed;
+    private static volatile bool _sessionEnding;
 
     /// <summary>
     /// For exits the app itself records elsewhere (an uninstall, an update), so the exit that
@@ -26,11 +27,14 @@ public static class ShutdownHandler
         AppLogger.Info("ShutdownHandler: shutdown tamper suppressed");
     }
 
-    /// <summary>The app is exiting for real: the loop stops, the shutdown tamper unless suppressed.</summary>
+    /// <summary>
+    /// The app is exiting for real: the loop stops, the shutdown tamper unless suppressed or the
+    /// session is ending.
+    /// </summary>
     public static void OnRealExit()
     {
         AppManager.Shared.Stop();
-        if (_tamperSuppressed)
+        if (_tamperSuppressed || _sessionEnding)
         {
             AppLogger.Info("ShutdownHandler: real exit, shutdown tamper suppressed");
         }
@@ -43,9 +47,23 @@ public static class ShutdownHandler
         AppLogger.Flush();
     }
 
-    /// <summary>The Windows session is ending (sign-out, restart): the service holds its relaunch.</summary>
-    public static void OnSessionEnding() => ServiceLauncher.MarkSessionEnding();
+    /// <summary>
+    /// The Windows session is ending (sign-out, restart): the service holds its relaunch, and an
+    /// exit is no shutdown tamper.
+    /// </summary>
+    public static void OnSessionEnding()
+    {
+        _sessionEnding = true;
+        ServiceLauncher.MarkSessionEnding();
+    }
 
-    /// <summary>The session end was cancelled: the app stays, and the service may relaunch it again.</summary>
-    public static void OnSessionEndCancelled() => ServiceLauncher.ClearSessionEnding();
+    /// <summary>
+    /// The session end was cancelled: the app stays, the service may relaunch it again, and an exit
+    /// is reported again.
+    /// </summary>
+    public static void OnSessionEndCancelled()
+    {
+        _sessionEnding = false;
+        ServiceLauncher.ClearSessionEnding();
+    }
 }

@@ -10,7 +10,7 @@ namespace Torderio.Tests.Infrastructure;
 [Collection("global")]
 public class InfrastructureTests
 {
-    private static string WithAnchor(Action<JsonObject> edit)
+    internal static string WithAnchor(Action<JsonObject> edit)
     {
         var path = Path.Combine(TestEnvironment.Root, $"anchor-{Guid.NewGuid():N}");
         TrustedTime.AnchorFilePathOverrideForTesting = path;

@@ -63,6 +63,11 @@ public class AppManagerTests
         }
 
         Assert.Equal(1, ShutdownTampersOnExit());
+        // The end of the Windows session is no shutdown tamper, until it is cancelled.
+        ShutdownHandler.OnSessionEnding();
+        Assert.Equal(0, ShutdownTampersOnExit());
+        ShutdownHandler.OnSessionEndCancelled();
+        Assert.Equal(1, ShutdownTampersOnExit());
         ShutdownHandler.SuppressShutdownTamper();
         Assert.Equal(0, ShutdownTampersOnExit());
     }
