@@ -26,6 +26,8 @@ public sealed class SessionManager
 
     /// <summary>True while the registration-pending marker is this process's own.</summary>
     private volatile bool _ownMarker;
+    /// <summary>Counts the requests given up, so a given-up request's poller stops.</summary>
+    private volatile int _givenUp;
     private Timer? _sharedPendingPoll;
 
     private SessionManager()
@@ -44,6 +46,7 @@ public sealed class SessionManager
     public void ShowInitialization()
     {
         State = AuthState.Initialization;
+        _givenUp++;
         if (_ownMarker) ClearOwnMarker();
     }
 
@@ -98,12 +101,13 @@ public sealed class SessionManager
         State = AuthState.AwaitingVerification;
         AppLogger.Info($"Registration: device add requested for {email} as \"{deviceName}\" — waiting for the account owner");
         // A second Register while waiting re-sends the request; the one poller already running finishes it.
-        if (!alreadyWaiting) _ = Task.Run(() => AwaitApprovalAsync(email, deviceName, deviceUuid));
+        int givenUp = _givenUp;
+        if (!alreadyWaiting) _ = Task.Run(() => AwaitApprovalAsync(email, deviceName, deviceUuid, givenUp));
     }
 
-    private async Task AwaitApprovalAsync(string email, string deviceName, string deviceUuid)
+    private async Task AwaitApprovalAsync(string email, string deviceName, string deviceUuid, int givenUp)
     {
-        while (State == AuthState.AwaitingVerification)
+        while (State == AuthState.AwaitingVerification && givenUp == _givenUp)
         {
             try
             {
