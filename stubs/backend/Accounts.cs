@@ -128,14 +128,14 @@ public sealed class Accounts
         }
     }
 
-    /// <summary>Overwrites the named account settings (any of <see cref="Account.Settings"/>).</summary>
+    /// <summary>Overwrites the named settings the account holds (<see cref="Account.Settings"/>); other names are ignored.</summary>
     public void ChangeSettings(string email, JsonObject changes)
     {
         lock (Gate)
         {
             Account account = Require(email);
             foreach (var (name, value) in changes)
-                if (name != "email") account.Settings[name] = value?.DeepClone();
+                if (account.Settings.ContainsKey(name)) account.Settings[name] = value?.DeepClone();
         }
     }
 

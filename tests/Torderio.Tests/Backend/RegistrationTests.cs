@@ -1,3 +1,4 @@
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Torderio.App.Authentication;
@@ -59,6 +60,21 @@ public class RegistrationTests
         standIn.Accounts.RemoveDevice("settings@example.com", deviceUuid);
         Assert.Equal(AccountRefreshOutcome.DeviceRemoved, await SessionManager.Shared.RefreshAccountSettingsAsync());
         Assert.True(GlobalSettings.GetDeviceRemovedFromAccount());
+    }
+
+    [Fact]
+    public async Task The_owners_settings_call_over_HTTP_cannot_make_the_account_paid()
+    {
+        await using var standIn = await StandIn.StartAsync();
+        await standIn.RegisterAsync("owner@example.com");
+        using var http = new HttpClient();
+        (await http.PostAsync(standIn.Server.BaseUrl + "/owner/settings", new StringContent(
+            """{"email":"owner@example.com","account":0,"Account":{"accountSettings":{"premium":4102444800000}}}""",
+            Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+
+        Assert.Equal(AccountRefreshOutcome.Applied, await SessionManager.Shared.RefreshAccountSettingsAsync());
+        Assert.False(GlobalSettings.HasActiveSubscription());
+        Assert.Equal(standIn.Accounts.Find("owner@example.com")!.AltAccountId, GlobalSettings.GetAltAccountId());
     }
 
     [Fact]
