@@ -11,15 +11,14 @@ public sealed class Accounts
     public sealed class Account
     {
         public required string Email { get; init; }
-        public string AccountId { get; } = Guid.NewGuid().ToString();
+        internal string AccountId { get; } = Guid.NewGuid().ToString();
         public string AltAccountId { get; } = Guid.NewGuid().ToString("N");
         public OwnerE2ee? E2ee { get; set; }
-        public JsonObject? ResetMarker { get; set; }
+        internal JsonObject? ResetMarker { get; set; }
         public Dictionary<string, Device> Devices { get; } = new();
-        public JsonArray Actions { get; } = new();
         public Support.AccountSupport Support { get; } = new();
 
-        public JsonObject Settings { get; } = new()
+        internal JsonObject Settings { get; } = new()
         {
             ["imagesPerMonth"] = 2000,
             ["debug"] = false,
@@ -37,11 +36,10 @@ public sealed class Accounts
     public sealed class Device
     {
         public required string Uuid { get; init; }
-        public string Name { get; set; } = "";
-        public string DevSignPk { get; set; } = "";
-        /// <summary>"pending", "granted", "rejected" or "removed".</summary>
-        public string Status { get; set; } = "pending";
-        public bool Uninstalled { get; set; }
+        internal string Name { get; set; } = "";
+        internal string DevSignPk { get; set; } = "";
+        /// <summary>"pending", "granted" or "removed".</summary>
+        internal string Status { get; set; } = "pending";
     }
 
     /// <summary>Every read and change of the records holds this.</summary>
@@ -66,7 +64,7 @@ public sealed class Accounts
     }
 
     /// <summary>The account a device belongs to (asked to join, was let in or was removed).</summary>
-    public (Account Account, Device Device)? FindDevice(string? deviceUuid)
+    internal (Account Account, Device Device)? FindDevice(string? deviceUuid)
     {
         lock (Gate)
         {
@@ -91,7 +89,6 @@ public sealed class Accounts
                 account.E2ee.Admit(request.DevSignPk);
                 request.State = "approved";
             }
-            Act(account, "device-approved");
         }
     }
 
@@ -104,7 +101,6 @@ public sealed class Accounts
             Device device = account.Devices.GetValueOrDefault(deviceUuid) ?? throw new KeyNotFoundException($"no device {deviceUuid} on {email}");
             device.Status = "removed";
             account.E2ee?.Revoke(device.DevSignPk);
-            Act(account, "device-removed");
         }
     }
 
@@ -124,7 +120,6 @@ public sealed class Accounts
                 ["previousIdentityVersion"] = previous,
                 ["identityVersion"] = e2ee.IdentityVersion,
             };
-            Act(account, "reset");
         }
     }
 
@@ -140,7 +135,7 @@ public sealed class Accounts
     }
 
     /// <summary>The account GET for one device, in the shape AccountSettingsFromServer reads.</summary>
-    public JsonObject SettingsFor(Account account, Device device)
+    internal JsonObject SettingsFor(Account account, Device device)
     {
         lock (Gate)
         {
@@ -162,14 +157,10 @@ public sealed class Accounts
                 ["accountSettings"] = new JsonObject { ["premium"] = account.Settings["premium"]?.DeepClone() },
                 ["e2ee"] = account.E2ee is null ? null : e2ee,
                 ["e2eeHead"] = account.E2ee?.Head,
-                ["e2eeActions"] = account.Actions.DeepClone(),
             };
             return answer;
         }
     }
 
     private Account Require(string email) => Find(email) ?? throw new KeyNotFoundException($"no account {email}");
-
-    private static void Act(Account account, string action)
-        => account.Actions.Add(new JsonObject { ["timestamp"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), ["action"] = action });
 }

@@ -61,7 +61,7 @@ public sealed class BackendServer : IAsyncDisposable
         return server;
     }
 
-    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
+    internal Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
 
     public async ValueTask DisposeAsync() => await _app.DisposeAsync().ConfigureAwait(false);
 
@@ -90,9 +90,9 @@ public sealed class BackendServer : IAsyncDisposable
             JsonObject body = await Body(r);
             lock (Accounts.Gate)
             {
-                // A device that asked to join may already write to support; a refused or removed one may not.
+                // A device that asked to join may already write to support; a removed one may not.
                 if (Accounts.FindDevice(user.Attributes.GetValueOrDefault("custom:deviceUUID")) is not { } known
-                    || known.Device.Status is "rejected" or "removed")
+                    || known.Device.Status == "removed")
                     return Message(HttpStatusCode.Forbidden, "Device not found");
                 return Support.Handle(known.Account, known.Device, body);
             }
@@ -202,7 +202,6 @@ public sealed class BackendServer : IAsyncDisposable
                     ["email"] = probed.Email,
                     ["altAccountId"] = probed.AltAccountId,
                     ["hasIdentity"] = probed.E2ee is not null,
-                    ["hasRecovery"] = probed.E2ee is not null,
                 });
 
             case "devices_add_v2":
@@ -212,7 +211,7 @@ public sealed class BackendServer : IAsyncDisposable
                 if (known is not { } k || k.Account != Accounts.Find(email)) return Message(HttpStatusCode.NotFound, "No such device request");
                 return Results.Json(new JsonObject
                 {
-                    ["rejected"] = k.Device.Status is "rejected" or "removed",
+                    ["rejected"] = k.Device.Status == "removed",
                     ["pending"] = k.Device.Status == "pending",
                     ["granted"] = k.Device.Status == "granted",
                 });
@@ -251,7 +250,6 @@ public sealed class BackendServer : IAsyncDisposable
 
             case "devices/uninstall":
                 if (known is null) return Message(HttpStatusCode.Forbidden, "Device not found");
-                known.Value.Device.Uninstalled = true;
                 return Results.Json(new JsonObject());
 
             default:
@@ -275,7 +273,7 @@ public sealed class BackendServer : IAsyncDisposable
             account.Devices[deviceUuid] = device = new Accounts.Device { Uuid = deviceUuid };
         device.Name = body["deviceName"]?.GetValue<string>() ?? "";
         device.DevSignPk = devSignPk;
-        if (device.Status is "rejected" or "removed") device.Status = "pending";
+        if (device.Status == "removed") device.Status = "pending";
         if (!e2ee.IsActive(devSignPk))
             e2ee.Requests[deviceUuid] = new OwnerE2ee.Admission { DevSignPk = devSignPk };
         bool e2eePending = !e2ee.IsActive(devSignPk);

@@ -7,9 +7,9 @@ using System.Text.Json.Nodes;
 
 namespace Torderio.Stubs.Backend;
 
-public sealed class Cognito(Tokens tokens)
+internal sealed class Cognito(Tokens tokens)
 {
-    public static readonly TimeSpan TokenLifetime = TimeSpan.FromHours(1);
+    private static readonly TimeSpan TokenLifetime = TimeSpan.FromHours(1);
 
     public sealed record User(string Username, string Password, string Sub, Dictionary<string, string> Attributes);
 
@@ -62,7 +62,7 @@ public sealed class Cognito(Tokens tokens)
             if (_users.ContainsKey(username)) return Error(HttpStatusCode.BadRequest, "UsernameExistsException", "User already exists");
             var user = new User(username, password, Guid.NewGuid().ToString(), attributes);
             _users[username] = user;
-            return Results.Json(new JsonObject { ["UserConfirmed"] = true, ["UserSub"] = user.Sub });
+            return Results.Json(new JsonObject());
         }
     }
 
@@ -87,9 +87,7 @@ public sealed class Cognito(Tokens tokens)
         var result = new JsonObject
         {
             ["IdToken"] = tokens.Issue(idClaims, TokenLifetime),
-            ["AccessToken"] = tokens.Issue(new JsonObject { ["sub"] = user.Sub, ["username"] = user.Username, ["token_use"] = "access" }, TokenLifetime),
             ["ExpiresIn"] = (int)TokenLifetime.TotalSeconds,
-            ["TokenType"] = "Bearer",
         };
         if (!refresh)
         {
@@ -97,7 +95,7 @@ public sealed class Cognito(Tokens tokens)
             lock (_gate) _refreshTokens[refreshToken] = user.Username;
             result["RefreshToken"] = refreshToken;
         }
-        return Results.Json(new JsonObject { ["AuthenticationResult"] = result, ["ChallengeParameters"] = new JsonObject() });
+        return Results.Json(new JsonObject { ["AuthenticationResult"] = result });
     }
 
     private static IResult Error(HttpStatusCode status, string type, string message)

@@ -11,7 +11,7 @@ namespace Torderio.Stubs.Backend;
 public sealed class OwnerE2ee
 {
     /// <summary>One device's request to be put on the device list.</summary>
-    public sealed class Admission
+    internal sealed class Admission
     {
         public string RequestId { get; } = Guid.NewGuid().ToString();
         public required string DevSignPk { get; init; }
@@ -28,17 +28,17 @@ public sealed class OwnerE2ee
         Start(identityVersion: 1);
     }
 
-    public long IdentityVersion { get; private set; }
+    internal long IdentityVersion { get; private set; }
     public List<JsonObject> Log { get; } = new();
-    public SignedDeviceList? DeviceList { get; private set; }
-    public JsonObject MemberList { get; private set; } = null!;
+    internal SignedDeviceList? DeviceList { get; private set; }
+    internal JsonObject MemberList { get; private set; } = null!;
 
     /// <summary>Admission requests by device UUID, the latest per device.</summary>
-    public Dictionary<string, Admission> Requests { get; } = new();
+    internal Dictionary<string, Admission> Requests { get; } = new();
 
     private string OwnerPk => Convert.ToBase64String(_identity.PublicKey);
 
-    public JsonObject Head => new()
+    internal JsonObject Head => new()
     {
         ["seq"] = Log.Count - 1,
         ["hash"] = Translog.EntryHash(Log[^1]),
@@ -46,7 +46,7 @@ public sealed class OwnerE2ee
     };
 
     /// <summary>True when the key is on the device list and not revoked.</summary>
-    public bool IsActive(string devSignPk) => DeviceList?.Devices.Any(d => d.DevSignPk == devSignPk && d.RevokedAt is null) == true;
+    internal bool IsActive(string devSignPk) => DeviceList?.Devices.Any(d => d.DevSignPk == devSignPk && d.RevokedAt is null) == true;
 
     /// <summary>Puts a device on a new version of the list.</summary>
     public void Admit(string devSignPk)
@@ -58,7 +58,7 @@ public sealed class OwnerE2ee
     }
 
     /// <summary>The JCS canonical of a device-logs request and the owner's signature over it.</summary>
-    public (string Canonical, string Sig) SignLogRequest(JsonObject value)
+    internal (string Canonical, string Sig) SignLogRequest(JsonObject value)
     {
         string canonical = Jcs.CanonicalizeToString(value);
         return (canonical, LogRequest.Sign(canonical, _identity.PrivateKey));
@@ -76,7 +76,7 @@ public sealed class OwnerE2ee
 
     /// <summary>The owner resets the account's encryption: a new identity and a new log from
     /// genesis, no device list until the owner admits devices again.</summary>
-    public void Reset() => Start(IdentityVersion + 1);
+    internal void Reset() => Start(IdentityVersion + 1);
 
     private void Start(long identityVersion)
     {

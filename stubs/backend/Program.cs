@@ -11,7 +11,7 @@
 // The update feed starts empty; POST /updates/release {"version": ...} publishes a release.
 namespace Torderio.Stubs.Backend;
 
-public static class Program
+internal static class Program
 {
     public static async Task<int> Main(string[] args)
     {

@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 
 namespace Torderio.Stubs.Backend;
 
-public static class Ratings
+internal static class Ratings
 {
     private static readonly Dictionary<string, JsonArray> Buckets = Load();
 
@@ -18,7 +18,7 @@ public static class Ratings
         ["ratings"] = Buckets.TryGetValue(key, out JsonArray? ratings) ? ratings.DeepClone() : new JsonArray(),
     };
 
-    public static string KeyOf(string id) => Convert.ToHexStringLower(SHA1.HashData(Encoding.UTF8.GetBytes(id)))[..6];
+    private static string KeyOf(string id) => Convert.ToHexStringLower(SHA1.HashData(Encoding.UTF8.GetBytes(id)))[..6];
 
     private static Dictionary<string, JsonArray> Load()
     {

@@ -15,20 +15,20 @@ namespace Torderio.Stubs.Backend;
 public sealed class Support
 {
     /// <summary>Log uploads a device may start by itself per UTC day.</summary>
-    public const int DailyUploadLimit = 5;
+    private const int DailyUploadLimit = 5;
 
     public sealed class Ticket
     {
         public required string CreatedAt { get; init; }
         public required string Subject { get; init; }
-        /// <summary>"open", "waiting" or "closed".</summary>
-        public string Status { get; set; } = "open";
-        public string UpdatedAt { get; set; } = "";
+        /// <summary>"open" or "waiting".</summary>
+        internal string Status { get; set; } = "open";
+        internal string UpdatedAt { get; set; } = "";
         public List<JsonObject> Messages { get; } = new();
     }
 
     /// <summary>A report the device was given a URL for.</summary>
-    public sealed class Upload
+    internal sealed class Upload
     {
         public required string Id { get; init; }
         public required string Key { get; init; }
@@ -49,11 +49,11 @@ public sealed class Support
         public required string Sig { get; init; }
         /// <summary>"requested", "uploading", "completed" or "rejected".</summary>
         public string State { get; set; } = "requested";
-        public string? UploadKey { get; set; }
+        internal string? UploadKey { get; set; }
         public string? Reason { get; set; }
 
         /// <summary>The mirror the account GET carries.</summary>
-        public JsonObject Mirror() => new()
+        internal JsonObject Mirror() => new()
         {
             ["requestId"] = RequestId,
             ["canonical"] = Canonical,
@@ -66,10 +66,10 @@ public sealed class Support
     public sealed class AccountSupport
     {
         public List<Ticket> Tickets { get; } = new();
-        public Dictionary<string, Upload> Uploads { get; } = new();
+        internal Dictionary<string, Upload> Uploads { get; } = new();
         public Dictionary<string, LogRequest> LogRequests { get; } = new();
-        public LogRequest? Latest { get; set; }
-        public Dictionary<(string Device, string Day), int> UploadsPerDay { get; } = new();
+        internal LogRequest? Latest { get; set; }
+        internal Dictionary<(string Device, string Day), int> UploadsPerDay { get; } = new();
     }
 
     private readonly Func<string, string> _presign;
@@ -77,14 +77,14 @@ public sealed class Support
 
     /// <param name="presign">A storage key's PUT URL.</param>
     /// <param name="stored">The bytes stored under a key, or null.</param>
-    public Support(Func<string, string> presign, Func<string, byte[]?> stored)
+    internal Support(Func<string, string> presign, Func<string, byte[]?> stored)
     {
         _presign = presign;
         _stored = stored;
     }
 
     /// <summary>One support call from an authenticated device; called holding the records' lock.</summary>
-    public IResult Handle(Accounts.Account account, Accounts.Device device, JsonObject body)
+    internal IResult Handle(Accounts.Account account, Accounts.Device device, JsonObject body)
     {
         AccountSupport records = account.Support;
         string action = Str(body, "action") ?? "";
@@ -294,7 +294,7 @@ public sealed class Support
     /// reject and attest canonicals with their signatures (as <see cref="DeviceLogs"/> and
     /// <see cref="PostMessage"/> check them), with both key pairs.
     /// </summary>
-    public static JsonObject Vectors()
+    internal static JsonObject Vectors()
     {
         using KeyPair owner = PublicKeyAuth.GenerateKeyPair(Enumerable.Range(1, 32).Select(i => (byte)i).ToArray());
         using KeyPair device = PublicKeyAuth.GenerateKeyPair(Enumerable.Range(101, 32).Select(i => (byte)i).ToArray());
@@ -332,7 +332,7 @@ public sealed class Support
     }
 
     private static Ticket? Open(AccountSupport records, string createdAt)
-        => records.Tickets.FirstOrDefault(t => t.CreatedAt == createdAt && t.Status != "closed");
+        => records.Tickets.FirstOrDefault(t => t.CreatedAt == createdAt);
 
     private static string Stamp() => DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
 

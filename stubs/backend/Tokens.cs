@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 
 namespace Torderio.Stubs.Backend;
 
-public sealed class Tokens
+internal sealed class Tokens
 {
     private readonly byte[] _key = RandomNumberGenerator.GetBytes(32);
 

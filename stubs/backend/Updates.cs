@@ -32,13 +32,13 @@ public sealed class Updates
         return release;
     }
 
-    public Release? Find(string fileName)
+    internal Release? Find(string fileName)
     {
         lock (_releases) return _releases.FirstOrDefault(r => r.FileName == fileName);
     }
 
     /// <summary>The appcast; download links are relative to it (files/&lt;name&gt;).</summary>
-    public string Appcast()
+    internal string Appcast()
     {
         lock (_releases)
         {
