@@ -11,14 +11,14 @@ using System.Xml.Linq;
 
 namespace NetSparkleUpdater.AppCastHandlers;
 
-public static class AppCast
+internal static class AppCast
 {
     /// <summary>
     /// The releases in <paramref name="xml"/>, relative download URLs resolved against
     /// <paramref name="appcastUrl"/>. Items without an enclosure are no release and are left out.
     /// Throws <see cref="System.Xml.XmlException"/> for text that is not XML.
     /// </summary>
-    public static List<AppCastItem> Parse(string xml, Uri appcastUrl)
+    internal static List<AppCastItem> Parse(string xml, Uri appcastUrl)
     {
         var items = new List<AppCastItem>();
         foreach (var enclosure in XDocument.Parse(xml).Descendants("item").Select(i => i.Element("enclosure")))

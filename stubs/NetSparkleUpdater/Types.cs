@@ -17,7 +17,7 @@ namespace NetSparkleUpdater
         public long Length { get; init; }
     }
 
-    /// <summary>What a check found: the releases newer than the running version, newest first.</summary>
+    /// <summary>What a check found: the releases newer than the running version, in the appcast's order.</summary>
     public sealed record UpdateInfo(Enums.UpdateStatus Status, List<AppCastItem> Updates);
 }
 
@@ -48,7 +48,6 @@ namespace NetSparkleUpdater.Enums
     /// <summary>A host's answer to <c>UpdateDetected</c>.</summary>
     public enum NextUpdateAction
     {
-        PerformUpdate,
         ProhibitUpdate,
     }
 }
