@@ -31,7 +31,7 @@ internal static class MsiPlatform
     [DllImport("msi.dll", EntryPoint = "MsiCloseHandle", ExactSpelling = true)]
     private static extern uint MsiCloseHandle(uint hAny);
 
-    /// <summary>Architecture the .msi must target, e.g. "x64" or "Arm64".</summary>
+    /// <summary>Architecture the .msi must target, e.g. "x64", "Arm64" or, on 32-bit x86, "Intel".</summary>
     public static string Required
     {
         get
@@ -42,6 +42,7 @@ internal static class MsiPlatform
             {
                 System.Runtime.InteropServices.Architecture.X64 => "x64",
                 System.Runtime.InteropServices.Architecture.Arm64 => "Arm64",
+                System.Runtime.InteropServices.Architecture.X86 => "Intel",
                 var other => other.ToString(),
             };
         }

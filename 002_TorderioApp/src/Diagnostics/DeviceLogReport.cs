@@ -533,9 +533,9 @@ public static class DeviceLogReport
                 var fi = new FileInfo(file);
                 long take = Math.Min(fi.Length, remaining);
                 var content = ReadTail(file, take, out bool partial);
-                // The budget is reduced by the UTF-8 size of the text as decoded and trimmed, not
-                // by the number of bytes requested.
-                remaining -= Encoding.UTF8.GetByteCount(content);
+                // The budget is reduced by the bytes requested, the file lengths the manifest
+                // counts, not by the size of the text as decoded and trimmed.
+                remaining -= take;
                 used.Add((fi.Name, content, partial));
             }
             catch (Exception e)

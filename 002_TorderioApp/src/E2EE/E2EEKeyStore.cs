@@ -103,6 +103,9 @@ public sealed class E2EEKeyStore {
             {
                 if (_state != null) AppLogger.Info("E2EEKeyStore: e2ee.dat changed on disk before an update — reloading first");
                 _state = LoadLocked();
+                // A file that still differs from what was loaded is one the load could not read;
+                // saving over it would destroy the device's keys.
+                if (FileChangedSinceLoad()) throw new IOException($"E2EEKeyStore: {FilePath} could not be read — not saving over it");
             }
             // The mutation runs under both locks, so it should not call back into State or Update
             // from another thread.
@@ -131,8 +134,11 @@ public sealed class E2EEKeyStore {
         }
         catch (Exception e)
         {
-            // An unreadable file is not deleted; the empty state replaces it on the next save.
+            // An unreadable file is not deleted; the empty state replaces it on the next save. A
+            // read that failed for I/O (a sharing violation, say) is not recorded as loaded, so the
+            // next access reads the file again and Update does not save over it.
             AppLogger.Error($"E2EEKeyStore: failed to load {FilePath}: {e.Message} — starting fresh");
+            if (e is IOException and not FileNotFoundException) _loadedLength = -1;
             return new KeyStoreState();
         }
     }

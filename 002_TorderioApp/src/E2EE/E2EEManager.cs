@@ -717,12 +717,11 @@ public sealed partial class E2EEManager
             _recordKeys[key] = fresh;
             _recordKeyOrder.Enqueue(key);
             // Trims in insertion order, not by use, so a frequently read key can still be evicted.
-            // Each evicted key's bytes are zeroed, so a caller holding an evicted RecordKey past
-            // this point sees a cleared K. With RecordKeyCacheMax = 512, the 513th distinct
+            // An evicted key's bytes are left as they are: another thread may still be sealing
+            // with that RecordKey. With RecordKeyCacheMax = 512, the 513th distinct
             // (epoch, record) pair evicts the first one inserted.
             while (_recordKeyOrder.Count > RecordKeyCacheMax && _recordKeyOrder.Dequeue() is { } gone)
-                if (_recordKeys.Remove(gone, out RecordKey? victim))
-                    System.Array.Clear(victim.K);
+                _recordKeys.Remove(gone);
             return fresh;
         }
     }

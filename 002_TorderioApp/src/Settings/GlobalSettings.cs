@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using Torderio.App.Brand;
 using Torderio.App.Logging;
@@ -86,8 +88,10 @@ public static class GlobalSettings
     public static string? GetUsername() => GetString("username");
     public static void SetUsername(string? v) => Set("username", v);
 
-    public static string? GetPassword() => GetString("password");
-    public static void SetPassword(string? v) => Set("password", v);
+    // The password is kept DPAPI-protected for this user, never in clear in settings.json.
+    public static string? GetPassword() => UnprotectPassword(GetString("password"));
+    public static void SetPassword(string? v) => Set("password", v is null ? null
+        : Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(v), null, DataProtectionScope.CurrentUser)));
 
     public static string? GetKeys() => GetString("keyskeys");
     public static void SetKeys(string? v) => Set("keyskeys", v);
@@ -167,6 +171,14 @@ public static class GlobalSettings
 
     private static string? GetString(string key) =>
         _values.TryGetValue(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+
+    private static string? UnprotectPassword(string? stored)
+    {
+        if (stored is null) return null;
+        try { return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(stored), null, DataProtectionScope.CurrentUser)); }
+        // A password that an earlier version stored in clear is read as it is.
+        catch (Exception ex) when (ex is FormatException or CryptographicException) { return stored; }
+    }
 
     private static bool GetBool(string key, bool fallback) =>
         _values.TryGetValue(key, out var v)

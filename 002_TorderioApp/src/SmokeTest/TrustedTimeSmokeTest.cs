@@ -125,6 +125,7 @@ public static class TrustedTimeSmokeTest
 
          // T7: Stale .tmp sibling doesn't break subsequent anchor writes (and isn't mistaken for the anchor).
          File.WriteAllText(testAnchor + ".tmp", "{}");
+         File.Delete(testAnchor);
          TrustedTime.RecordSuccessfulAwsCall();
          Check("T7.a stale .tmp sibling doesn't break PersistAnchor",
             File.Exists(testAnchor), ref passes, ref failures);

@@ -182,6 +182,8 @@ public sealed partial class DashboardViewModel : ObservableObject, IDisposable
     private readonly DispatcherQueue _dispatcher;
     private DispatcherQueueTimer? _refreshTimer;
     private bool _disposed;
+    // Counts the flashed messages, so only the newest one's timer hides the message.
+    private int _flashCount;
     /// <summary>
     /// At this interval, counts and mode lag real changes by at most about 5 s while the page is
     /// loaded.
@@ -688,14 +690,14 @@ public sealed partial class DashboardViewModel : ObservableObject, IDisposable
         ActionMessageVisible = true;
         // Schedule hide after 5 seconds; the property change is then
         // marshalled back through the DispatcherQueue.
-        HideAfterDelayAsync(TimeSpan.FromSeconds(5));
+        HideAfterDelayAsync(TimeSpan.FromSeconds(5), ++_flashCount);
     }
 
-    private async Task HideAfterDelayAsync(TimeSpan delay)
+    private async Task HideAfterDelayAsync(TimeSpan delay, int flash)
     {
         // After ConfigureAwait(false) the continuation runs on a pool thread, so the hide is
         // queued back onto the dispatcher.
         await Task.Delay(delay).ConfigureAwait(false);
-        _dispatcher.TryEnqueue(() => ActionMessageVisible = false);
+        _dispatcher.TryEnqueue(() => { if (flash == _flashCount) ActionMessageVisible = false; });
     }
 }

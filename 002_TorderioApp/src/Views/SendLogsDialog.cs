@@ -307,6 +307,7 @@ public sealed class SendLogsDialog : ContentDialog
         catch (Exception ex)
         {
             AppLogger.Error($"SendLogsDialog: save failed: {ex.Message}");
+            SetBusy(false);
             ShowError($"Could not save the logs: {ex.Message}", offerSave: true);
         }
         finally

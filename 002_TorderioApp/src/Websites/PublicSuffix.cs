@@ -62,10 +62,11 @@ public static class PublicSuffix
 
         Rule? matched = null;
         // Keys are tried from the longest tail to the shortest, so the first hit is the most
-        // specific rule.
+        // specific rule. A wildcard rule needs a label in front of its suffix, so it does not
+        // match the whole host.
         for (var i = 0; i < labels.Count; i++)
         {
-            if (Rules.Value.TryGetValue(string.Join('.', labels.GetRange(i, labels.Count - i)), out var rule))
+            if (Rules.Value.TryGetValue(string.Join('.', labels.GetRange(i, labels.Count - i)), out var rule) && !(rule.Wildcard && i == 0))
             {
                 matched = rule;
                 break;

@@ -137,8 +137,9 @@ public sealed class WebsiteRatingCache
     {
         lock (_gate)
         {
+            // As in GetRatingAsync, a subdomain cached as Unknown falls back to the domain.
             var key = Domains.GetSubdomain(url);
-            if (key != null && _urlMap.TryGetValue(key, out var rating))
+            if (key != null && _urlMap.TryGetValue(key, out var rating) && !rating.Unknown.GetValueOrDefault())
             {
                 return rating;
             }

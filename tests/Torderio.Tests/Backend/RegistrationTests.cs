@@ -34,6 +34,8 @@ public class RegistrationTests
         Assert.True(E2EEManager.Shared.IsEnabled);
         Assert.Equal(1, E2EEManager.Shared.CurrentEpoch);
         Assert.Equal("owner@example.com", GlobalSettings.GetAccountEmail());
+        Assert.DoesNotContain(GlobalSettings.GetPassword()!, File.ReadAllText(GlobalSettings.FilePath));
+        Assert.True(await CognitoSession.Shared.TrySignInFromStorageAsync());
         Assert.Equal(deviceUuid, File.ReadAllText(Path.Combine(BrandSettings.ProgramDataDirectory, "deviceUUID")).Trim());
         Assert.False(File.Exists(BrandSettings.RegistrationPendingMarkerPath));
     }

@@ -9,6 +9,22 @@ namespace Torderio.Tests.E2EE;
 public class KeyRefreshTests
 {
     [Fact]
+    public void A_key_store_that_could_not_be_read_for_a_moment_is_not_saved_over()
+    {
+        E2EEKeyStore.Shared.Reset();
+        E2EEKeyStore.Shared.Update(st => st.AccountId = "account");
+        E2EEKeyStore.Shared.DropCachedState();
+        using (new FileStream(E2EEKeyStore.FilePath, FileMode.Open, FileAccess.Read, FileShare.None))   // another session holds it
+        {
+            Assert.Null(E2EEKeyStore.Shared.State.AccountId);
+            Assert.Throws<IOException>(() => E2EEKeyStore.Shared.Update(st => st.Revoked = false));
+        }
+        E2EEKeyStore.Shared.Update(st => st.Revoked = false);
+        Assert.Equal("account", E2EEKeyStore.Shared.State.AccountId);
+        E2EEKeyStore.Shared.Reset();
+    }
+
+    [Fact]
     public async Task Refresh_follows_a_second_device_its_revocation_and_then_this_devices()
     {
         await using var standIn = await StandIn.StartAsync();

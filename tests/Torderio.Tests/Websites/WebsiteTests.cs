@@ -48,6 +48,8 @@ public class RatingTests
         WebsiteRating rating = await cache.GetRatingAsync("https://www.example.org/pricing");
         Assert.Equal(("example.org", true, false), (rating.Id, rating.Risk, rating.FinancialMedical));
         Assert.Equal(1, downloads);
+        Assert.True((await cache.GetRatingAsync("https://shop.example.org/")).Risk);   // shop.example.org is unrated
+        Assert.Equal(true, cache.GetFromCache("https://shop.example.org/")?.Risk);
 
         var reloaded = new WebsiteRatingCache(file, (_, _, _) => throw new InvalidOperationException("no download expected"), GlobalSettings.GetDeviceUUID);
         Assert.Equal(false, (await reloaded.GetRatingAsync("https://example.org/docs/setup")).Risk); // the /docs override
