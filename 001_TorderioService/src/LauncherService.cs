@@ -395,10 +395,10 @@ public sealed class LauncherService : ServiceBase
             }
 
             // Cool-off: gives a cold start time to register as a process.
-            if (_lastLaunchTicks.TryGetValue(info.SessionId, out var del) &&
-                now - del < (long)LaunchCoolOff.TotalMilliseconds)
+            if (_lastLaunchTicks.TryGetValue(info.SessionId, out var lastLaunch) &&
+                now - lastLaunch < (long)LaunchCoolOff.TotalMilliseconds)
             {
-                ServiceLogger.Debug($"Session {info.SessionId}: launched {(now - del) / 1000}s ago, cooling off");
+                ServiceLogger.Debug($"Session {info.SessionId}: launched {(now - lastLaunch) / 1000}s ago, cooling off");
                 continue;
             }
 
