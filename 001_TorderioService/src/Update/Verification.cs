@@ -77,7 +77,7 @@ internal static class MsiPlatform
                 // length.
                 size = (uint)buf.Capacity;
                 rc = MsiSummaryInfoGetPropertyW(db, PidTemplate, out dataType,
-                    out int __, out FILETIME ___, buf, ref size);
+                    out int _, out FILETIME _, buf, ref size);
             }
             if (rc != ErrorSuccess) { detail = $"MsiSummaryInfoGetProperty(template) failed ({rc})"; return null; }
             // Only an ANSI-string property is accepted. Any other type means the summary stream
@@ -196,7 +196,7 @@ internal static class AuthenticodeVerifier
         var action = WINTRUST_ACTION_GENERIC_VERIFY_V2;
         // Passing -1 as the window handle tells WinTrust there is no interactive user, which suits
         // a service with no desktop.
-        IntPtr active = new(-1);                       // INVALID_HANDLE_VALUE: no interactive user
+        IntPtr noInteractiveUser = new(-1);            // INVALID_HANDLE_VALUE
         IntPtr pathPtr = Marshal.StringToCoTaskMemUni(path);
         IntPtr fileInfoPtr = Marshal.AllocCoTaskMem(Marshal.SizeOf<WINTRUST_FILE_INFO>());
         IntPtr dataPtr = Marshal.AllocCoTaskMem(Marshal.SizeOf<WINTRUST_DATA>());
@@ -220,7 +220,7 @@ internal static class AuthenticodeVerifier
             };
             Marshal.StructureToPtr(data, dataPtr, false);
 
-            int status = WinVerifyTrust(active, ref action, dataPtr);
+            int status = WinVerifyTrust(noInteractiveUser, ref action, dataPtr);
             // WinVerifyTrust writes hWVTStateData back into the unmanaged block, so the struct is
             // re-read before the close call; reusing the local copy would pass a zero state handle
             // and leave the verify state open.
@@ -230,7 +230,7 @@ internal static class AuthenticodeVerifier
             // status decides trust.
             data.dwStateAction = WTD_STATEACTION_CLOSE;
             Marshal.StructureToPtr(data, dataPtr, false);
-            WinVerifyTrust(active, ref action, dataPtr);
+            WinVerifyTrust(noInteractiveUser, ref action, dataPtr);
 
             return status;
         }
