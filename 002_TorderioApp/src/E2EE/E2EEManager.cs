@@ -17,7 +17,7 @@ public sealed partial class E2EEManager
     // while the last full refresh is younger than this floor.
     public static readonly TimeSpan HintFloor = TimeSpan.FromHours(6);
 
-    // K-map-J — default retained chain window for incremental refresh.
+    // Default retained chain window for incremental refresh.
     private static readonly TimeSpan TranslogRetention = TimeSpan.FromDays(60);
 
     // Per-record wrap keys are cached by RecordKeyFor, bounded to this many entries.
@@ -39,27 +39,27 @@ public sealed partial class E2EEManager
         }
     }
 
-    /// <summary>KUCR-J-KUCR — the account service's advertised chain head (from any
+    /// <summary>The account service's advertised chain head (from any
     /// response), compared against our pinned head to skip needless refreshes.</summary>
     public TranslogHead? AdvertisedHead { get; private set; }
 
-    /// <summary>KUCR-J-KUCR — record the advertised head from any signed-in response.</summary>
+    /// <summary>Record the advertised head from any signed-in response.</summary>
     public void NoteAdvertisedHead(TranslogHead head) => AdvertisedHead = head;
 
-    /// <summary>KUCR-J-KUCR-J-KUCR-J — the account-owner's last-seen log-request mirror
+    /// <summary>The account-owner's last-seen log-request mirror
     /// (raw JSON; LogRequest.Parse does the typed read). Raw = tolerant of additive fields.</summary>
     public JsonObject? LogRequestMirror { get; private set; }
 
     public void NoteLogRequestMirror(JsonObject mirror) => LogRequestMirror = mirror;
 
-    /// <summary>True while an unclaimed, unexpired request exists — from ANY device (F6).</summary>
+    /// <summary>True while an unclaimed, unexpired request exists — from ANY device.</summary>
     public bool HasRequestedLogRequest
         => LogRequest.Parse(LogRequestMirror)?.IsRequested ?? false;
 
     public RefreshOutcome LastRefresh { get; private set; } = RefreshOutcome.NotEnrolled;
 
 
-    /// <summary>This device's view of the current read epoch — records seal to its key (G-4).</summary>
+    /// <summary>This device's view of the current read epoch — records seal to its key.</summary>
     public long CurrentEpoch => E2EEKeyStore.Shared.State.KeyEpoch
         ?? throw new InvalidOperationException("E2EE is not enabled on this device.");
 
@@ -69,25 +69,25 @@ public sealed partial class E2EEManager
     /// <summary>True once this device's signing key appeared tombstoned — E2EE disabled.</summary>
     public bool IsRevoked => E2EEKeyStore.Shared.State.Revoked;
 
-    // ---- KUCR-J-KUCR: identity reset (hidden-keys-change-7) -------------------
+    // ---- identity reset -----------------------------------------------------
     /// <summary>The account service's advertised reset marker (from account GET or a signed-PATCH
     /// response), or null when the account is not reset-pending. Informational — the AUTHORITY is
-    /// the e2ee service's signed device list (P-ADOPT) and the server's write gate.</summary>
+    /// the e2ee service's signed device list and the server's write gate.</summary>
     public E2eeResetMarker? AdvertisedReset { get; private set; }
 
     /// <summary>The E2EE service's advertised current identity version, if any.</summary>
     public long? AdvertisedIdentityVersion { get; private set; }
 
-    /// <summary>True while this device is identity-reset-pending — uploads are HELD (P-HOLD)
+    /// <summary>True while this device is identity-reset-pending — uploads are HELD
     /// until the account owner adopts this device on the fresh device list.</summary>
     public bool IsResetPending => E2EEKeyStore.Shared.State.ResetPending;
 
     /// <summary>True when the last post-reset re-admission attempt was server-rejected (422,
-    /// chain mismatch — P-RACE), so the UI distinguishes this case from plain waiting.</summary>
+    /// chain mismatch), so the UI distinguishes this case from plain waiting.</summary>
     public bool IsResetRejected => E2EEKeyStore.Shared.State.ResetRejected;
 
-    /// <summary>§3.3: when the account owner last reset this account's encryption
-    /// (§1.2 marker time, trusted ms) — the client defers export prompts for 24h after
+    /// <summary>When the account owner last reset this account's encryption
+    /// (the marker time, trusted ms) — the client defers export prompts for 24h after
     /// the owner asked for fresh exports. Null when not reset-pending.</summary>
     public DateTime? LastResetAtUtc
     {
@@ -99,7 +99,7 @@ public sealed partial class E2EEManager
         }
     }
 
-    /// <summary>K-map §3.3 (hmr-4): when this device re-admitted after an encryption
+    /// <summary>When this device re-admitted after an encryption
     /// reset, or null. Drives the once-dismissible reset notice on the home screen.</summary>
     public DateTime? ResetAdoptedAtUtc => E2EEKeyStore.Shared.State.ResetAdoptedAt;
 
@@ -114,16 +114,16 @@ public sealed partial class E2EEManager
         }
     }
 
-    /// <summary>K-map §3.3: the user dismissed the post-reset notice.</summary>
+    /// <summary>The user dismissed the post-reset notice.</summary>
     public void DismissResetNotice()
         => E2EEKeyStore.Shared.Update(st => st.ResetNoticeDismissed = true);
 
-    /// <summary>P-SCOPE: uploads pause; the last stored poll acts.</summary>
+    /// <summary>Uploads pause; the last stored poll acts.</summary>
     public bool UploadsHeld => IsResetPending;
 
-    /// <summary>Learn reset state from an account GET (P-NOTICE-1) or a signed-PATCH
-    /// response body (§1.2/P-ADVERT) — the SAME acts as the poll's reset branch.
-    /// Adopts only a marker NEWER than our pinned last-reset time (P-AUTH), so a racing
+    /// <summary>Learn reset state from an account GET or a signed-PATCH
+    /// response body — the SAME acts as the poll's reset branch.
+    /// Adopts only a marker NEWER than our pinned last-reset time, so a racing
     /// stale advert never bounces a device back into hold.</summary>
     public void NoteAccountE2ee(JsonNode? e2ee)
     {
@@ -142,11 +142,11 @@ public sealed partial class E2EEManager
         EnterResetPending(marker);
     }
 
-    /// <summary>P-HOLD — adopt the reset: stop ALL sealing and ALL previous-epoch material
-    /// promptly (the new epoch/keys ride every account GET — need-to-know-1), and surface
-    /// the reset through the UI banner (D3). Unsent plaintext QUEUES for the post-reset
-    /// session — it is never sealed (the marker may be stale) and never discarded (hard
-    /// rule 15 — abandoning it would strand the pin-2-B re-queue).</summary>
+    /// <summary>Adopt the reset: stop ALL sealing and ALL previous-epoch material
+    /// promptly (the new epoch/keys ride every account GET), and surface
+    /// the reset through the UI banner. Unsent plaintext QUEUES for the post-reset
+    /// session — it is never sealed (the marker may be stale) and never discarded
+    /// (abandoning it would strand the re-queue).</summary>
     private void EnterResetPending(E2eeResetMarker marker)
     {
         // DevSign is not touched here, so the device keeps its identity. Clearing Enrolled would
@@ -156,7 +156,7 @@ public sealed partial class E2EEManager
             st.ResetPending = true;
             st.ResetRejected = false;
             st.LastResetAt = marker.At;
-            // E-17 hygiene — every epoch-scoped value goes now; the new epoch and its key
+            // Every epoch-scoped value goes now; the new epoch and its key
             // arrive with the owner's re-admission. The device signing key STAYS.
             st.KeyEpoch = null;
             st.EpochPk = null;
@@ -165,14 +165,14 @@ public sealed partial class E2EEManager
             st.ActiveDeviceCount = 0;
             st.LastFullRefreshUtc = null;
         });
-        // Per-record keys derive from the epoch public key (P-30) —— none of them are
+        // Per-record keys derive from the epoch public key — none of them are
         // valid under the new epoch, so the cache must not outlive it.
         ResetRecordKeyCache();
         AppLogger.Warning(
             $"E2EE: the account's encryption was RESET by its owner (declared {DateTimeOffset.FromUnixTimeMilliseconds(marker.At).ToString("u")}, " +
             $"state '{marker.State}') — image/event uploads are HELD until this device is back on the device list");
 
-        // F-6/E-2 — dashboard counter entries from before the reset time refer to records
+        // Dashboard counter entries from before the reset time refer to records
         // the server purged with the reset, so they are dropped here.
         try
         {
@@ -188,7 +188,7 @@ public sealed partial class E2EEManager
         }
     }
 
-    /// <summary>On-demand check-now (§ the v290 freeze): while pending, do not wait up to
+    /// <summary>On-demand check-now: while pending, do not wait up to
     /// ~30–60 s for the first poll cycle — fetch and continue immediately, exactly as the
     /// poll's reset branch would.</summary>
     public async Task CheckResetNowAsync(CancellationToken ct = default)
@@ -200,11 +200,11 @@ public sealed partial class E2EEManager
             AppLogger.Warning("CheckResetNow: no signed-in session — cannot reach the account");
             return;
         }
-        // E-R-3 — the rejected state must not outlive the failure that set it; it is
+        // The rejected state must not outlive the failure that set it; it is
         // one of many reset-rejected causes, processed above as normal. CLEAR IT FIRST —
-        // before registration (C3/E-R-1) — so a registration link-cost 403 leaves
+        // before registration — so a registration link-cost 403 leaves
         // WaitForReadmissionAsync free to retry; the AFTER-A-SUCCESSFUL-UPLOAD clear
-        // stays (E6) and simply runs on retries that complete.
+        // stays and simply runs on retries that complete.
         bool wasRejected = s.ResetRejected;
         // Cleared before continuing, so a failure inside ContinueAfterResetAsync can set it again
         // for this attempt.
@@ -214,18 +214,18 @@ public sealed partial class E2EEManager
             .ConfigureAwait(false);
     }
 
-    /// <summary>E-R-1 — if this device is already on the FRESH device list (the owner
+    /// <summary>If this device is already on the FRESH device list (the owner
     /// approved it while we were a stale unconfirmed copy — e.g. the account emailed
-    /// the pin-2 confirmation link and clicked it), ADOPT it directly with the same
+    /// the confirmation link and clicked it), ADOPT it directly with the same
     /// full-chain verification as a normal refresh, instead of posting a request the
     /// now-gone registration would reject forever (that was the quarantine).
-    /// Returns true when adopted; false lets the caller re-register (E-17 state kept).</summary>
+    /// Returns true when adopted; false lets the caller re-register (the reset-cleared state kept).</summary>
     private async Task<bool> TryAdoptReadmissionAsync(
         KeyStoreState s, string email, string deviceUuid, CancellationToken ct)
     {
         SignedDeviceList? list;
         try { list = await AwsCommunicator.Shared.GetDeviceListAsync(email, ct).ConfigureAwait(false); }
-        // E-19 — a definitive 404 (no device list — fresh account / state wiped after
+        // A definitive 404 (no device list — fresh account / state wiped after
         // the reset) means no fresh list to adopt; the run falls through to registration.
         catch (HttpRequestException ex) when (ex.StatusCode == System.Net.HttpStatusCode.NotFound)
         { return false; }
@@ -249,7 +249,7 @@ public sealed partial class E2EEManager
             AppLogger.Warning($"RefreshKeys: post-reset member list / chain fetch failed ({ex.Message}) — retrying next tick");
             return false;
         }
-        // E-R-2 — the member list is this path's epoch-key PIN (hard rule 38's premise).
+        // The member list is this path's epoch-key PIN.
         // Absent must NOT proceed to registration.
         if (memberList is null) return false;
         // GlobalSettings keeps its own copy of the account id (set at sign-in/register);
@@ -288,14 +288,14 @@ public sealed partial class E2EEManager
                 AppLogger.Info("RefreshKeys: withdrew this device's now-unneeded enrollment request");
             }
         }
-        // E-19 — no request to withdraw is expected and not louder than that, but one
+        // No request to withdraw is expected and not louder than that, but one
         // left behind is harmless: the re-admitted device is enrolled. 404 only —
         // other failures still log.
         catch (HttpRequestException ex) when (ex.StatusCode == System.Net.HttpStatusCode.NotFound) { }
         catch (Exception ex) { AppLogger.Warning($"RefreshKeys: could not withdraw the stale enrollment request ({ex.Message}) — the web hides it"); }
     }
 
-    /// <summary>v256/F4 — was this account registered via NC1 (announce-and-request) or NotNC1
+    /// <summary>Was this account registered via NC1 (announce-and-request) or NotNC1
     /// (key-pinned)? Drives the register POST body: a registered NC1 account must carry the
     /// resolver material. Cached per process; Unknown until learned.</summary>
     public EnrollmentScheme RegistrationScheme { get; private set; } = EnrollmentScheme.Unknown;
@@ -310,7 +310,7 @@ public sealed partial class E2EEManager
     /// this account's register gate rejects.</summary>
     public void NoteAccountNotNc1() => RegistrationScheme = EnrollmentScheme.NotNc1;
 
-    // ---- pin 2-B1: account-first enrollment (step 11) -----------------------
+    // ---- account-first enrollment --------------------------------------------
 
     /// <summary>The signing pubkey a waiting device announces (base64).</summary>
     public EnrollmentInfo? PendingEnrollment
@@ -325,7 +325,7 @@ public sealed partial class E2EEManager
     }
 
     /// <summary>Generate and store the device signing key if absent; return the machine-shaped
-    /// pins (payload v2 — verify URL + X-Wing request key are GONE with the 2-B2 flag flip).</summary>
+    /// pins (payload v2 — verify URL + X-Wing request key are GONE).</summary>
     public EnrollmentInfo BeginOrResumeEnrollment()
     {
         EnrollmentInfo? info = null;
@@ -351,19 +351,19 @@ public sealed partial class E2EEManager
         E2EEKeyStore.Shared.Update(s => { if (!s.Enrolled) s.DevSign = null; });
     }
 
-    /// <summary>v237 (H-pin4) — A1: FULL trusted-fetch translog (pin reads carry no trust
+    /// <summary>FULL trusted-fetch translog (pin reads carry no trust
     /// context yet).</summary>
     public async Task CompleteEnrollmentAsync(
         SignedDeviceList deviceList, JsonObject memberList, string accountId, string email,
         CancellationToken ct = default)
     {
-        // K-map-J pin 2-B1 — accounts-held chain-of-custody (Translog.cs).
+        // Accounts-held chain-of-custody (Translog.cs).
         List<JsonObject> translog = await AwsCommunicator.Shared.GetTranslogAsync(email, ct).ConfigureAwait(false);
         CompleteEnrollment(deviceList, memberList, translog, accountId, email);
     }
 
     /// <summary>Verify the pinned device list + member list against translog chain
-    /// custody, then persist to the protected keystore (pin 2-B1).</summary>
+    /// custody, then persist to the protected keystore.</summary>
     public void CompleteEnrollment(
         SignedDeviceList deviceList, JsonObject memberList, IReadOnlyList<JsonObject> translog,
         string accountId, string email)
@@ -411,11 +411,11 @@ public sealed partial class E2EEManager
             state.Revoked = false;
             state.ActiveDeviceCount = deviceList.Devices.Count(d => d.RevokedAt is null);
             state.TranslogHead = chain.Head;
-            // K-map prune obligation (enrollment) — retain only the last 60 days
+            // Prune obligation (enrollment) — retain only the last 60 days
             // of verified history, indefinitely on a skewed clock (fail safe).
             state.TranslogEntries = PruneRetainedTranslog(chain.Verified.ToList(), chain.Head);
             state.LastFullRefreshUtc = DateTime.UtcNow;
-            // §3.3: this is a re-admission completing — surface the post-reset notice once.
+            // This is a re-admission completing — surface the post-reset notice once.
             if (state.ResetPending)
             {
                 state.ResetAdoptedAt = DateTime.UtcNow;
@@ -437,7 +437,7 @@ public sealed partial class E2EEManager
                        $"epoch={info.KeyEpoch}, devices-on-list={deviceList.Devices.Count}, chain head seq {chain.Head.Seq}");
     }
 
-    /// <summary>KUCR-J-KUCR-J-KUCR-J — the member-list half of chain-of-custody verification,
+    /// <summary>The member-list half of chain-of-custody verification,
     /// shared by enrollment AND refresh: committed hash + owner signature (the
     /// owner key is custody-checked against the chain head).</summary>
     private static MemberListInfo VerifyMemberList(JsonObject memberList, Translog.ChainResult chain)
@@ -457,9 +457,9 @@ public sealed partial class E2EEManager
         return info;
     }
 
-    /// <summary>K-map prune obligation — drop retained chain entries older than
+    /// <summary>Prune obligation — drop retained chain entries older than
     /// <see cref="TranslogRetention"/>, but never the head. Keep everything when
-    /// the clock is untrusted (az4f — a skewed clock must not discard evidence).</summary>
+    /// the clock is untrusted (a skewed clock must not discard evidence).</summary>
     private static List<JsonObject> PruneRetainedTranslog(List<JsonObject> retained, TranslogHead head)
     {
         // Returns the list unchanged, so with an untrusted clock the retained tail grows without
@@ -469,7 +469,7 @@ public sealed partial class E2EEManager
             AppLogger.Warning("RefreshKeys: clock untrusted — keeping every retained chain entry");
             return retained;
         }
-        // K-map-J (az4f) — trusted-now relay; a skewed clock NEVER discards evidence.
+        // Trusted-now relay; a skewed clock NEVER discards evidence.
         long cutoffMs = (long)((Utils.TrustedTime.Now - TranslogRetention)
             - DateTime.UnixEpoch).TotalMilliseconds;
         List<JsonObject> pruned = Translog.PruneRetained(retained, head, cutoffMs);
@@ -480,7 +480,7 @@ public sealed partial class E2EEManager
 
     public async Task RefreshKeysAsync(CancellationToken ct = default, bool useAdvertisedHead = false)
     {
-        // K-map-J reset branch — under reset the slug still resolves, but the goal is
+        // Reset branch — under reset the slug still resolves, but the goal is
         // no longer "key refresh": it is join-the-new-chain, and this same eager tick
         // does it. Checked FIRST — everything below assumes a signed-in, non-revoked account.
         KeyStoreState s0 = E2EEKeyStore.Shared.State;
@@ -501,7 +501,7 @@ public sealed partial class E2EEManager
         LastRefresh = RefreshOutcome.Failed;
         try
         {
-            // KUCR-J-KUCR — advertised-head reconciliation (the e2etag analog for the
+            // Advertised-head reconciliation (the e2etag analog for the
             // account service, which carries no etags): an account-provided head that
             // EQUALS the pinned head proves nothing changed, so the e2ee service is
             // skipped entirely — idempotent, bounded by the 6 h hint floor (an unconditional
@@ -528,7 +528,7 @@ public sealed partial class E2EEManager
                     AppLogger.Warning($"RefreshKeys: account service advertises head {adv.Seq} BEHIND our pinned {pinnedHead.Seq} — refreshing from the e2ee service");
             }
 
-            // K-map-J T9 — incremental read; full fetch only when nothing is pinned yet.
+            // Incremental read; full fetch only when nothing is pinned yet.
             bool incremental = s0.TranslogHead is not null
                                && s0.TranslogEntries is not null;
             List<JsonObject> translog;
@@ -546,7 +546,7 @@ public sealed partial class E2EEManager
                 return;
             }
             // A FULL fetch returning nothing for an enrolled account is a liar
-            // (T39) — fail closed. An incremental "nothing past your head" is
+            // — fail closed. An incremental "nothing past your head" is
             // the normal steady state, never an error.
             if (!incremental && translog.Count == 0)
             {
@@ -590,8 +590,8 @@ public sealed partial class E2EEManager
             SignedDeviceList? deviceList = await AwsCommunicator.Shared.GetDeviceListAsync(email, ct).ConfigureAwait(false);
             if (deviceList is null)
             {
-                // The chain commits a device list (E-5) but the server serves none —
-                // withholding callers deterministically fail (T39).
+                // The chain commits a device list but the server serves none —
+                // withholding callers deterministically fail.
                 AppLogger.Error("RefreshKeys: TRANSPARENCY FAILURE — chain commits a device list but the server returned none");
                 return;
             }
@@ -606,7 +606,7 @@ public sealed partial class E2EEManager
                 return;
             }
 
-            // pin 2-B2b (K-map T31): the identity signature is verified against
+            // The identity signature is verified against
             // the chain-custodied identity pubkey — never against a key embedded
             // in the device list (which is signed BY that identity).
             if (!Sodium.PublicKeyAuth.VerifyDetached(
@@ -621,7 +621,7 @@ public sealed partial class E2EEManager
             DeviceListEntry? ourEntry = deviceList.Devices.FirstOrDefault(d => d.DeviceId == s0.DeviceId);
             if (ourEntry is null)
             {
-                // We are no longer on the device list at all — tombstoned away (T31).
+                // We are no longer on the device list at all — tombstoned away.
                 AppLogger.Warning("RefreshKeys: this device is no longer on the signed device list — treating as revoked");
                 // Revocation still persists the verified head and retained tail, so the next read
                 // starts past this point. It sets no epoch fields; PrepareSeal refuses anyway once
@@ -704,7 +704,7 @@ public sealed partial class E2EEManager
         lock (_rkGate) { _recordKeys.Clear(); _recordKeyOrder.Clear(); }
     }
 
-    /// <summary>P-30 — the wrap key for a record at (recordId, epoch), derived once and cached.</summary>
+    /// <summary>The wrap key for a record at (recordId, epoch), derived once and cached.</summary>
     private RecordKey RecordKeyFor(string recordId, long epoch, string epochPkB64, string accountId, string deviceId)
     {
         // The cache key puts the epoch first, so the same record id under epochs 7 and 8 gives
@@ -740,7 +740,7 @@ public sealed partial class E2EEManager
         return SodiumEnvelope.SealString(plaintext, aad, key, sign);
     }
 
-    /// <summary>KUCR-J-KUCR — the ONE seal prologue (review item 10): the enabled check,
+    /// <summary>The ONE seal prologue: the enabled check,
     /// epoch resolution, the AAD, and the cached key.</summary>
     private (EnvelopeAad aad, RecordKey key, byte[] sign) PrepareSeal(string recordId, string field)
     {
@@ -757,6 +757,6 @@ public sealed partial class E2EEManager
     /// <summary>Outcome of the last <see cref="RefreshKeysAsync"/> attempt.</summary>
     public enum RefreshOutcome { NotEnrolled, SkippedUnchanged, Refreshed, Failed, ResetPending }
 
-    /// <summary>KUCR-J-KUCR — the registration scheme once learned (sticky for the process).</summary>
+    /// <summary>The registration scheme once learned (sticky for the process).</summary>
     public enum EnrollmentScheme { Unknown, Nc1, NotNc1 }
 }
