@@ -129,7 +129,7 @@ public sealed class E2EEKeyStore {
             var st = JsonSerializer.Deserialize<KeyStoreState>(plain, Json);
             if (st == null) { AppLogger.Error("E2EEKeyStore: file deserialized to null — starting fresh"); return new KeyStoreState(); }
             // A key store in another format can't be used: start fresh so the device re-enrolls.
-            if (st.V != 3) { AppLogger.Warning($"E2EEKeyStore: keystore format v{st.V} predates NC1 v3 — starting fresh (the device re-enrolls)"); return new KeyStoreState(); }
+            if (st.V != KeyStoreState.CurrentVersion) { AppLogger.Warning($"E2EEKeyStore: keystore format v{st.V} predates NC1 v3 — starting fresh (the device re-enrolls)"); return new KeyStoreState(); }
             return st;
         }
         catch (Exception e)

@@ -255,9 +255,9 @@ namespace Torderio.App.E2EE
                 AppLogger.Error("device logs: the report came back empty");
                 return await RejectAfterCheckAsync(v, s, "collection-failed", ct).ConfigureAwait(false);
             }
-            // 26214400 bytes is 25 × 1024 × 1024, the 25 MiB limit matching the server's cap named
+            // MaxUploadBytes is 25 × 1024 × 1024, the 25 MiB limit matching the server's cap named
             // in the log line.
-            if (report.Length > 26214400L)
+            if (report.Length > LogRequest.MaxUploadBytes)
             {
                 AppLogger.Error($"device logs: the report is {report.Length} bytes, over the server's cap");
                 return await RejectAfterCheckAsync(v, s, "too-large", ct).ConfigureAwait(false);
@@ -449,7 +449,7 @@ namespace Torderio.App.E2EE
             }
             // Unlike the first attempt, an unusable re-collection sends no refusal; the record is
             // dropped and the request was already marked done when its url was first granted.
-            if (report.Length == 0 || report.Length > 26214400L)
+            if (report.Length == 0 || report.Length > LogRequest.MaxUploadBytes)
             {
                 AppLogger.Warning($"device logs: the re-collected report is unusable ({report.Length} bytes) - giving up on the retry");
                 ClearPending();

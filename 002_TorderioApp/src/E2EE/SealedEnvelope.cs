@@ -104,7 +104,7 @@ namespace Torderio.App.E2EE
             if (recordId is null) throw new ArgumentNullException(nameof(recordId));
             // The length is checked before encapsulation so a wrong-sized key fails as an argument
             // error and never reaches Kem.Enc.
-            if (epochPk.Length != 1216)
+            if (epochPk.Length != Kem.PublicKeyBytes)
                 throw new ArgumentException("Epoch public key must be 1216 bytes (X-Wing).", nameof(epochPk));
 
             // The context binds account, device, epoch and record into the derivation, so a key

@@ -62,7 +62,7 @@ public static class SodiumEnvelope
     {
         // Only a 32-byte secret is accepted because it becomes the BLAKE2b key; any other length
         // fails loudly here rather than yielding a different key.
-        if (sharedSecret.Length != 32)
+        if (sharedSecret.Length != Kem.SharedSecretBytes)
             throw new ArgumentException("KEM shared secret has wrong length.", nameof(sharedSecret));
         var labelBytes = Encoding.ASCII.GetBytes(label);
         var buf = new byte[labelBytes.Length + 1 + contextBytes.Length];
@@ -89,7 +89,7 @@ public static class SodiumEnvelope
     /// encapsulation.
     /// </summary>
     internal static string KeyHashOf(byte[] kemCt) =>
-        Convert.ToBase64String(GenericHash.Hash(kemCt, null, 32));
+        Convert.ToBase64String(GenericHash.Hash(kemCt, null, HashBytes));
 
     /// <summary>Generate a fresh epoch keypair (d-only seed convention): returns <c>(seed, pk)</c>. The
     /// seed (<see cref="KemSeedBytes"/>) is the secret; <c>pk</c> is <see cref="KemPublicKeyBytes"/>.</summary>
@@ -276,7 +276,7 @@ public static class SodiumEnvelope
         aadBytes.CopyTo(buf, kemCt.Length + ciphertext.Length);
         // A fixed-size 32-byte digest is signed instead of the whole envelope, so signing cost
         // does not grow with payload size.
-        return GenericHash.Hash(buf, null, 32);
+        return GenericHash.Hash(buf, null, HashBytes);
     }
 
     /// <summary>
