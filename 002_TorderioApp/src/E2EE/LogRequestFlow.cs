@@ -456,7 +456,7 @@ namespace Torderio.App.E2EE
                 return Result.Failed;
             }
 
-            var fresh = new PendingLogUpload
+            var staged = new PendingLogUpload
             {
                 RequestId = pending.RequestId,
                 Ticket = pending.Ticket,
@@ -468,7 +468,7 @@ namespace Torderio.App.E2EE
             };
             try
             {
-                return await SendAsync(fresh, report, s, fresh: false, ct).ConfigureAwait(false);
+                return await SendAsync(staged, report, s, fresh: false, ct).ConfigureAwait(false);
             }
             catch (Exception e) when (e is not OperationCanceledException)
             {

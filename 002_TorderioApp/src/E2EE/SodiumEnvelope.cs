@@ -182,8 +182,8 @@ public static class SodiumEnvelope
         if (headerLen > MaxHeaderBytes || Magic.Length + 4 + (long)headerLen > envelope.Length)
             throw new FormatException("Envelope header length out of range.");
 
-        var headerSpan = Encoding.UTF8.GetString(envelope, Magic.Length + 4, (int)headerLen);
-        if (JsonNode.Parse(headerSpan) is not JsonObject header)
+        var headerText = Encoding.UTF8.GetString(envelope, Magic.Length + 4, (int)headerLen);
+        if (JsonNode.Parse(headerText) is not JsonObject header)
             throw new FormatException("Envelope header is not a JSON object.");
 
         var version = (header["v"] ?? throw new FormatException("Envelope header missing 'v'.")).GetValue<int>();
