@@ -37,7 +37,7 @@ namespace Torderio.App.E2EE
 
         public static EnvelopeAad FromJsonNode(JsonObject obj)
         {
-            var aad = new EnvelopeAad
+            return new EnvelopeAad
             {
                 AccountId = obj["accountId"]?.GetValue<string>() ?? throw MissingField("accountId"),
                 RecordId = obj["recordId"]?.GetValue<string>() ?? throw MissingField("recordId"),
@@ -46,7 +46,6 @@ namespace Torderio.App.E2EE
                 Field = obj["field"]?.GetValue<string>() ?? throw MissingField("field"),
                 KeyHash = obj["keyHash"]?.GetValue<string>() ?? throw MissingField("keyHash"),
             };
-            return aad;
         }
 
         /// <summary>The signed bytes: canonical (JCS) UTF-8 of <see cref="ToJsonNode"/>.</summary>
