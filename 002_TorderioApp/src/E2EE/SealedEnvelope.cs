@@ -37,7 +37,7 @@ namespace Torderio.App.E2EE
 
         public static EnvelopeAad FromJsonNode(JsonObject obj)
         {
-            var aad = new EnvelopeAad
+            return new EnvelopeAad
             {
                 AccountId = obj["accountId"]?.GetValue<string>() ?? throw MissingField("accountId"),
                 RecordId = obj["recordId"]?.GetValue<string>() ?? throw MissingField("recordId"),
@@ -46,7 +46,6 @@ namespace Torderio.App.E2EE
                 Field = obj["field"]?.GetValue<string>() ?? throw MissingField("field"),
                 KeyHash = obj["keyHash"]?.GetValue<string>() ?? throw MissingField("keyHash"),
             };
-            return aad;
         }
 
         /// <summary>The signed bytes: canonical (JCS) UTF-8 of <see cref="ToJsonNode"/>.</summary>
@@ -104,7 +103,7 @@ namespace Torderio.App.E2EE
             if (recordId is null) throw new ArgumentNullException(nameof(recordId));
             // The length is checked before encapsulation so a wrong-sized key fails as an argument
             // error and never reaches Kem.Enc.
-            if (epochPk.Length != 1216)
+            if (epochPk.Length != Kem.PublicKeyBytes)
                 throw new ArgumentException("Epoch public key must be 1216 bytes (X-Wing).", nameof(epochPk));
 
             // The context binds account, device, epoch and record into the derivation, so a key
