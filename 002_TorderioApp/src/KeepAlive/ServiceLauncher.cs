@@ -136,7 +136,7 @@ public static class ServiceLauncher
         {
             // The pid argument identifies this process to the child. Disposing the handle does not
             // stop the child.
-            using var p = Process.Start(new ProcessStartInfo
+            using var userMonitor = Process.Start(new ProcessStartInfo
             {
                 FileName = exe,
                 Arguments = Environment.ProcessId.ToString(),
@@ -145,7 +145,7 @@ public static class ServiceLauncher
                 WorkingDirectory = AppContext.BaseDirectory,
             });
             // Process.Start can return null, so the pid is logged with null propagation.
-            AppLogger.Info($"Spawned UserMonitor pid={p?.Id}");
+            AppLogger.Info($"Spawned UserMonitor pid={userMonitor?.Id}");
         }
         catch (Exception ex)
         {

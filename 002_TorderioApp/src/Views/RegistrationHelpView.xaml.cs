@@ -465,8 +465,8 @@ public sealed partial class RegistrationHelpView : Page
         => ex switch
         {
             SupportRefusedException refused => refused.ServerMessage,
-            ArgumentException a => a.Message,
-            InvalidOperationException s => s.Message,
+            ArgumentException argument => argument.Message,
+            InvalidOperationException invalidOperation => invalidOperation.Message,
             _ => "The support service could not be reached (" + ex.GetType().Name +
                  "). Check the connection and try again, or save the logs and e-mail them.",
         };
