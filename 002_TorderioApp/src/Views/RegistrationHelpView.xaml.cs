@@ -133,9 +133,8 @@ public sealed partial class RegistrationHelpView : Page
 
             // The backend call runs off the UI thread. Every UI change below happens after the
             // await, back on the page's context.
-            var tickets = await Task.Run(
+            _open = await Task.Run(
                 () => DeviceLogsSupport.ListOpenTicketsAsync());
-            _open = tickets;
 
             TicketPicker.Items.Clear();
             // The sentinel is added only when there is at least one ticket to pick. With no
