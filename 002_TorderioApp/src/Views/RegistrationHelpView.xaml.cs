@@ -133,9 +133,8 @@ public sealed partial class RegistrationHelpView : Page
 
             // The backend call runs off the UI thread. Every UI change below happens after the
             // await, back on the page's context.
-            var tickets = await Task.Run(
+            _open = await Task.Run(
                 () => DeviceLogsSupport.ListOpenTicketsAsync());
-            _open = tickets;
 
             TicketPicker.Items.Clear();
             // The sentinel is added only when there is at least one ticket to pick. With no
@@ -465,8 +464,8 @@ public sealed partial class RegistrationHelpView : Page
         => ex switch
         {
             SupportRefusedException refused => refused.ServerMessage,
-            ArgumentException a => a.Message,
-            InvalidOperationException s => s.Message,
+            ArgumentException argument => argument.Message,
+            InvalidOperationException invalidOperation => invalidOperation.Message,
             _ => "The support service could not be reached (" + ex.GetType().Name +
                  "). Check the connection and try again, or save the logs and e-mail them.",
         };
