@@ -8,7 +8,7 @@ using Torderio.App.Settings;
 
 namespace Torderio.App.SmokeTest;
 
-/// <summary>Fixture writer for the 4B.5 smoke tests. Drops a shared.dat at
+/// <summary>Fixture writer for the smoke tests. Drops a shared.dat at
 /// <see cref="SharedSettingsManager.Path"/> — <c>--write-test-shared-settings</c>.
 ///
 /// Modes: <c>write</c> (default — a valid, DPAPI-wrapped file),
