@@ -112,13 +112,13 @@ public static class TrustedTimeSmokeTest
             TrustedTime.IsClockTrusted, ref passes, ref failures);
 
          // T6: HandleClockChanged with no actual drift returns false (no mode change).
-         long wgBeforeCheck = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+         long wallMsBefore = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
          // The wall time is sampled on both sides of the call, so a failure message shows how far
          // the clock moved during the call itself.
          bool transition = TrustedTime.HandleClockChanged();
-         long wgAfterCheck = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+         long wallMsAfter = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
-         Check($"T6.a HandleClockChanged with no drift: returns false (got {transition}, walltime moved {wgAfterCheck - wgBeforeCheck}ms during the call)",
+         Check($"T6.a HandleClockChanged with no drift: returns false (got {transition}, walltime moved {wallMsAfter - wallMsBefore}ms during the call)",
             !transition, ref passes, ref failures);
          Check("T6.b HandleClockChanged with no drift: IsClockTrusted stays true",
             TrustedTime.IsClockTrusted, ref passes, ref failures);
