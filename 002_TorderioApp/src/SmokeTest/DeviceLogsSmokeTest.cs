@@ -84,19 +84,19 @@ public static class DeviceLogsSmokeTest
       foreach (JsonObject write in (v["deviceWrites"] as JsonArray ?? []).OfType<JsonObject>())
       {
          string action = Str(write, "action");
-         JsonObject i = write["inputs"] as JsonObject ?? throw new InvalidDataException($"{action}: no inputs");
+         JsonObject inputs = write["inputs"] as JsonObject ?? throw new InvalidDataException($"{action}: no inputs");
          string devSig = Str(write, "devSig");
-         long ts = Num(i, "ts");
+         long ts = Num(inputs, "ts");
          (string? built, JsonObject? body) = action switch
          {
-            "upload" => (LogRequest.UploadCanonical(Str(i, "accountId"), Str(i, "requestId"), Num(i, "size"), ts),
-               LogRequest.UploadBody(ticket, Str(i, "requestId"), Str(i, "accountId"), Num(i, "size"), ts, deviceSk)),
-            "complete" => (LogRequest.CompleteCanonical(Str(i, "accountId"), Str(i, "requestId"), Str(i, "sha256"), Num(i, "size"), ts),
-               LogRequest.CompleteBody(ticket, Str(i, "requestId"), Str(i, "accountId"), Str(i, "sha256"), Num(i, "size"), ts, deviceSk)),
-            "reject" => (LogRequest.RejectCanonical(Str(i, "accountId"), Str(i, "requestId"), Str(i, "reason"), ts),
-               LogRequest.RejectBody(ticket, Str(i, "requestId"), Str(i, "accountId"), Str(i, "reason"), ts, deviceSk)),
-            "attest" => (LogRequest.AttestCanonical(Str(i, "accountId"), Str(i, "deviceId"), Str(i, "sha256"), Num(i, "size"), ts),
-               LogRequest.Attestation(Str(i, "accountId"), Str(i, "deviceId"), Str(i, "sha256"), Num(i, "size"), ts, deviceSk)),
+            "upload" => (LogRequest.UploadCanonical(Str(inputs, "accountId"), Str(inputs, "requestId"), Num(inputs, "size"), ts),
+               LogRequest.UploadBody(ticket, Str(inputs, "requestId"), Str(inputs, "accountId"), Num(inputs, "size"), ts, deviceSk)),
+            "complete" => (LogRequest.CompleteCanonical(Str(inputs, "accountId"), Str(inputs, "requestId"), Str(inputs, "sha256"), Num(inputs, "size"), ts),
+               LogRequest.CompleteBody(ticket, Str(inputs, "requestId"), Str(inputs, "accountId"), Str(inputs, "sha256"), Num(inputs, "size"), ts, deviceSk)),
+            "reject" => (LogRequest.RejectCanonical(Str(inputs, "accountId"), Str(inputs, "requestId"), Str(inputs, "reason"), ts),
+               LogRequest.RejectBody(ticket, Str(inputs, "requestId"), Str(inputs, "accountId"), Str(inputs, "reason"), ts, deviceSk)),
+            "attest" => (LogRequest.AttestCanonical(Str(inputs, "accountId"), Str(inputs, "deviceId"), Str(inputs, "sha256"), Num(inputs, "size"), ts),
+               LogRequest.Attestation(Str(inputs, "accountId"), Str(inputs, "deviceId"), Str(inputs, "sha256"), Num(inputs, "size"), ts, deviceSk)),
             _ => (null, null),
          };
          if (built is null || body is null)
