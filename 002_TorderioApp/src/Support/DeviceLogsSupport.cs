@@ -128,7 +128,7 @@ namespace Torderio.App.Support
       var bytes = await DeviceLogReport.BuildAsync(ct: ct).ConfigureAwait(false);
       // Size is checked locally against the 1 byte to 25 MB range the service accepts; 25 MB is
       // 26,214,400 bytes.
-      if (bytes.Length == 0 || bytes.Length > 25L * 1024 * 1024)
+      if (bytes.Length == 0 || bytes.Length > LogRequest.MaxUploadBytes)
         throw new IOException($"The report is {bytes.Length} bytes; the support service accepts 1 byte to 25 MB.");
       // The hash is taken over exactly the bytes uploaded, so the attestation covers what storage
       // holds.
