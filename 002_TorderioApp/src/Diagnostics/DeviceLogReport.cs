@@ -139,7 +139,7 @@ public static class DeviceLogReport
         // The reporting profile is found by a case-insensitive path match, because Windows paths
         // are not case-sensitive.
         var reportingDir = AppLogger.LogDirectory;
-        var found = new List<(string, string, IReadOnlyList<string>, long, DateTime, bool)>();
+        var found = new List<(string Name, string Dir, IReadOnlyList<string> Files, long TotalBytes, DateTime NewestWrite, bool Reporting)>();
         foreach (var (name, dir) in AppLogger.ProfileLogDirectories())
         {
             var files = AppLogger.LogFilesNewestFirst(dir);
@@ -161,8 +161,8 @@ public static class DeviceLogReport
         }
 
         var ordered = found
-            .OrderByDescending(p => p.Item6)          // the reporting profile first
-            .ThenByDescending(p => p.Item5)           // then most-recently-active
+            .OrderByDescending(p => p.Reporting)      // the reporting profile first
+            .ThenByDescending(p => p.NewestWrite)     // then most-recently-active
             .ToList();
 
         var list = new List<ProfileLogs>();
@@ -171,12 +171,12 @@ public static class DeviceLogReport
             var p = ordered[i];
             list.Add(new ProfileLogs
             {
-                Name = p.Item1,
+                Name = p.Name,
                 Label = "profile-" + (i + 1),
-                Reporting = p.Item6,
-                Directory = p.Item2,
-                Files = p.Item3,
-                TotalBytes = p.Item4,
+                Reporting = p.Reporting,
+                Directory = p.Dir,
+                Files = p.Files,
+                TotalBytes = p.TotalBytes,
             });
         }
 
@@ -196,16 +196,16 @@ public static class DeviceLogReport
         long remaining = Math.Max(0, budget);
         // The sort is stable, so equal totals keep their input order and the result is
         // deterministic.
-        var equalShares = Enumerable.Range(0, totals.Count).OrderBy(i => totals[i]).ToList();
-        for (int rank = 0; rank < equalShares.Count; rank++)
+        var smallestFirst = Enumerable.Range(0, totals.Count).OrderBy(i => totals[i]).ToList();
+        for (int rank = 0; rank < smallestFirst.Count; rank++)
         {
-            int i = equalShares[rank];
+            int i = smallestFirst[rank];
             // Profiles are visited smallest total first. Each gets the lesser of its own total
             // (negatives count as 0) and an equal split of what is left. For example, totals of 1,
             // 10 and 20 MiB with a 16 MiB budget give 1 (not the 5.33 split), then min(10, 15/2) =
             // 7.5, then min(20, 7.5) = 7.5. Whatever a small profile does not need flows on to the
             // larger ones.
-            long share = Math.Min(Math.Max(0, totals[i]), remaining / (equalShares.Count - rank));
+            long share = Math.Min(Math.Max(0, totals[i]), remaining / (smallestFirst.Count - rank));
             allotment[i] = share;
             remaining -= share;
         }
