@@ -406,7 +406,7 @@ public static class DeviceLogReport
         Kv("e2ee", () => s == null ? "keystore unreadable" :
             $"enabled={mgr.IsEnabled} enrolled={s.Enrolled} revoked={s.Revoked} " +
             $"resetPending={s.ResetPending} resetRejected={s.ResetRejected} " +
-            $"uploadsHeld={mgr.UploadsHeld} keystore=v{s.V} epoch={(long?)s.KeyEpoch ?? -1} head={s.TranslogHead?.Seq ?? -1} retained={s.TranslogEntries?.Count ?? -1} " +
+            $"uploadsHeld={mgr.UploadsHeld} keystore=v{s.V} epoch={s.KeyEpoch ?? -1} head={s.TranslogHead?.Seq ?? -1} retained={s.TranslogEntries?.Count ?? -1} " +
             $"activeDevices={s.ActiveDeviceCount} lastRefresh={mgr.LastRefresh} " +
             $"lastFullRefreshUtc={s.LastFullRefreshUtc?.ToString("u") ?? "never"} " +
             $"resetAdoptedAt={s.ResetAdoptedAt?.ToString("u") ?? "none"} " +
