@@ -6,7 +6,7 @@ using Torderio.App.Utils;
 namespace Torderio.App.Tamper;
 
 /// <summary>
-/// 2/5 — SELF-PROTECTION FILE WATCHER.
+/// SELF-PROTECTION FILE WATCHER.
 ///
 /// Watches our own EXE (and the files we ship alongside it) for writes, size
 /// changes, and renames, so a write is caught while the process is alive.

@@ -6,7 +6,7 @@ using Torderio.App.Logging;
 namespace Torderio.App.Tamper;
 
 /// <summary>
-/// 3/5 — REGISTRY TAMPER DETECTOR.
+/// REGISTRY TAMPER DETECTOR.
 ///
 /// Reads <c>HKLM\SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers</c>
 /// (and the HKCU mirror) for Compatibility-Assistant shims that target our own
