@@ -84,7 +84,7 @@ namespace Torderio.App.Tamper
     /// Both arguments are ignored; Start calls this with null arguments when the file already
     /// exists.
     /// </summary>
-    private static void OnMarker(object? _, FileSystemEventArgs __)
+    private static void OnMarker(object? sender, FileSystemEventArgs e)
     {
       AppLogger.Warning("UninstallMarkerWatcher: uninstall marker observed — running uninstall handler");
       // Created and Changed can both fire for one write, so this may run more than once per
@@ -92,7 +92,7 @@ namespace Torderio.App.Tamper
       UninstallHandler.RecordUninstallBlocking(UninstallHandler.DefaultBudget);
     }
 
-    private static void OnError(object? _, ErrorEventArgs e)
+    private static void OnError(object? sender, ErrorEventArgs e)
     {
       AppLogger.Warning("UninstallMarkerWatcher: FSW error: " + e.GetException()?.Message);
     }
