@@ -115,7 +115,7 @@ namespace Torderio.App.Tamper
                 // The scan cap means at most 200 records are counted per check, yet the cursor
                 // still jumps to the newest one. Clears older than the first 200 records read are
                 // never reported.
-                var (maxSeen, newClearCount) = ScanAndReport(since);
+                var (maxSeen, newClearCount) = ScanAndCount(since);
 
                 // Persist the new cursor before reporting, so a crash mid-report
                 // can't re-fire the same clears on the next check.
@@ -153,7 +153,7 @@ namespace Torderio.App.Tamper
         /// newest-first, so the scan stops the moment it reaches the cursor —
         /// an idle machine reads one record.
         /// </summary>
-        private static (long maxSeen, int newClearCount) ScanAndReport(long since)
+        private static (long maxSeen, int newClearCount) ScanAndCount(long since)
         {
             // The XPath filter returns only event 104 records. That makes maxSeen the newest 104
             // RecordId, not the newest record in the log.

@@ -64,12 +64,12 @@ public static class SafeModeDetector
                 return;
             }
 
-            var (firstRecordId, safeModeBoots) = ScanAndCollect(since);
+            var (newestRecordId, safeModeBoots) = ScanAndCollect(since);
 
             // The cursor is rewritten only when it moved, so a run with no new boot events leaves
             // the file untouched.
-            if (firstRecordId != since)
-                SaveCursor(cursorPath, new Cursor(firstRecordId));
+            if (newestRecordId != since)
+                SaveCursor(cursorPath, new Cursor(newestRecordId));
 
             if (safeModeBoots.Count > 0)
             {
@@ -97,7 +97,7 @@ public static class SafeModeDetector
     /// Returns the highest record id seen (falling back to <paramref name="since"/> when the log is
     /// empty past it) and the safe-mode boot times found.
     /// </summary>
-    private static (long firstRecordId, List<DateTime> safeModeBoots) ScanAndCollect(long since)
+    private static (long newestRecordId, List<DateTime> safeModeBoots) ScanAndCollect(long since)
     {
         var query = new EventLogQuery(SystemLog, PathType.LogName, $"*[System/EventID={BootEventId}]")
         {
