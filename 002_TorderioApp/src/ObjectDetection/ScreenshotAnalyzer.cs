@@ -81,12 +81,12 @@ public sealed class ScreenshotAnalyzer
 
             var (inputName, input) = session.InputMetadata.First();
             var output = session.OutputMetadata.First().Value;
-            int[] i = input.Dimensions, o = output.Dimensions;
-            if (i.Length != 4 || i[1] != 3 || i[2] <= 0 || i[2] != i[3] || o.Length != 3 || o[2] != RowValues)
+            int[] inputDims = input.Dimensions, outputDims = output.Dimensions;
+            if (inputDims.Length != 4 || inputDims[1] != 3 || inputDims[2] <= 0 || inputDims[2] != inputDims[3] || outputDims.Length != 3 || outputDims[2] != RowValues)
             {
                 session.Dispose();
                 throw new InvalidDataException(
-                    $"model input [{string.Join(",", i)}] / output [{string.Join(",", o)}] is not [1,3,S,S] / [1,N,{RowValues}]");
+                    $"model input [{string.Join(",", inputDims)}] / output [{string.Join(",", outputDims)}] is not [1,3,S,S] / [1,N,{RowValues}]");
             }
 
             _names = new();
@@ -97,7 +97,7 @@ public sealed class ScreenshotAnalyzer
                     _names[int.Parse(m.Groups[1].Value)] = m.Groups[2].Value;
             }
             _inputName = inputName;
-            _inputSize = i[2];
+            _inputSize = inputDims[2];
             _session = session;
             AppLogger.Info($"ScreenshotAnalyzer: model loaded ({_inputSize}px input, {_names.Count} class names, provider {ProviderLabel})");
             return session;
