@@ -1,10 +1,3 @@
-using Torderio.App.Backend;
-using Torderio.App.Logging;
-using Torderio.App.Settings;
-using Torderio.App.Utils;
-using System.Windows;
-
-#pragma warning disable IDE1006 // Naming Styles
 namespace Torderio.App.Authentication;
 
 /// <summary>

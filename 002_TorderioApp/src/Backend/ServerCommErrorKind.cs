@@ -1,7 +1,3 @@
-using Torderio.App.Logging;
-using System.Collections.Immutable;
-using System.Management;
-using System.Text.Json;
 namespace Torderio.App.Backend;
 
 /// <summary>

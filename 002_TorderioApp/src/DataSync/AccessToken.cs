@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Concurrent;
-using System.Collections.Immutable;
-using System.Security.Cryptography;
 namespace Torderio.App.DataSync;
 
 /// <summary>
