@@ -112,7 +112,7 @@ public sealed class BackendServer : IAsyncDisposable
                 {
                     "device-list" => e2ee.DeviceList is { } list ? Results.Json(list) : Message(HttpStatusCode.NotFound, "No device list"),
                     "member-list" => Results.Json(e2ee.MemberList),
-                    "translog" => Results.Json(new JsonArray(e2ee.Log.Skip((int)Math.Max(fromSeq, 0)).Select(e => (JsonNode)e.DeepClone()).ToArray())),
+                    "translog" => Results.Json(new JsonArray(e2ee.Log.Skip((int)Math.Max(fromSeq, 0)).Select(e => e.DeepClone()).ToArray())),
                     _ => Message(HttpStatusCode.NotFound, "Unknown document"),
                 };
             }
