@@ -19,7 +19,7 @@ public sealed class AccountInfo
     public string AltAccountId { get; set; } = "";
     public AdditionalAccountSettings AccountSettings { get; set; } = new();
 
-    /// <summary>The E2EE key bundle plus the translogue head.</summary>
+    /// <summary>The E2EE key bundle plus the translog head.</summary>
     public JsonNode? E2ee { get; set; }
     public TranslogHead? E2eeHead { get; set; }
 
