@@ -34,19 +34,19 @@ public class UploadPolicyTests
     [Fact]
     public void SyncBackoff_climbs_the_ladder_and_a_clean_round_resets_it()
     {
-        var b = new SyncBackoff();
+        var backoff = new SyncBackoff();
         var waits = new List<TimeSpan>();
         for (var i = 0; i < 5; i++)
         {
-            b.BeginRound();
-            b.ReportFailure();
-            waits.Add(b.EndRound(i * 1_000_000L));
+            backoff.BeginRound();
+            backoff.ReportFailure();
+            waits.Add(backoff.EndRound(i * 1_000_000L));
         }
         Assert.Equal(new[] { 1.0, 2, 4, 5, 5 }, waits.Select(w => w.TotalMinutes));
-        Assert.True(b.ShouldSkip(4_000_000L + 299_999));
+        Assert.True(backoff.ShouldSkip(4_000_000L + 299_999));
 
-        b.BeginRound();
-        Assert.Equal(TimeSpan.Zero, b.EndRound(5_000_000L));
-        Assert.False(b.ShouldSkip(5_000_000L));
+        backoff.BeginRound();
+        Assert.Equal(TimeSpan.Zero, backoff.EndRound(5_000_000L));
+        Assert.False(backoff.ShouldSkip(5_000_000L));
     }
 }
