@@ -1,10 +1,3 @@
-using NetSparkleUpdater;
-using NetSparkleUpdater.AppCastHandlers;
-using NetSparkleUpdater.Enums;
-using NetSparkleUpdater.Events;
-using NetSparkleUpdater.Interfaces;
-using Torderio.App;
-using System.Net.Http;
 namespace Torderio.App.Updater;
 
 /// <summary>
