@@ -117,7 +117,7 @@ public static class SafeModeSmokeTest
         {
             Out("=== Manual verification still required ===");
             Out("ParseBootEventXml is the only novel logic — EventLog read + cursor I/O were");
-            Out("verified end-to-end via the 4C.1c EventLogCleared test on the same Reader pattern.");
+            Out("verified end-to-end via the EventLogCleared test on the same Reader pattern.");
             Out("For a full safe-mode end-to-end check, the steps are:");
             Out("  1. Hold Shift while clicking Restart in the Windows Start menu.");
             Out("  2. Troubleshoot -> Advanced options -> Startup Settings -> Restart.");

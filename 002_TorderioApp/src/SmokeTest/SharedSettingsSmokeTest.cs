@@ -103,7 +103,7 @@ public static class SharedSettingsSmokeTest
             // the byte inside the file has to change.
             Out("  - unreadable: flip a byte INSIDE the file (DPAPI ignores appended bytes, so 'Add-Content' is not enough):");
             Out("                  $b=[IO.File]::ReadAllBytes($p); $b[100]=$b[100] -bxor 0xFF; [IO.File]::WriteAllBytes($p,$b)");
-            Out("                Expect a [WRN] 'could not be unprotected — treating as missing' and NO tamper (decision 11);");
+            Out("                Expect a [WRN] 'could not be unprotected — treating as missing' and NO tamper;");
             Out("                a registered profile rewrites the file.");
             Out("  - deleted:    'Remove-Item <path>'. Expect a tamper unless the logged-out marker ('lo') is present.");
             Out("  - read:       '--write-test-shared-settings read' runs the boot-time import headlessly (exit 0/2/3/4 =");
