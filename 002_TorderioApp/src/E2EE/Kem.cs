@@ -50,7 +50,7 @@ internal static class Kem
         // included, fails the check.
         if (found != LibsodiumVersion)
         {
-            throw new InvalidOperationException($"libsodium {found} loaded, but the X-Wing binding is for {LibsodiumVersion} (XWING.md decision 8).");
+            throw new InvalidOperationException($"libsodium {found} loaded, but the X-Wing binding is for {LibsodiumVersion}.");
         }
 
         // The pinned constants size every managed buffer passed to native code; checking them
