@@ -41,7 +41,7 @@ public sealed class SharedSettingsManager
         try
         {
             Directory.CreateDirectory(BrandSettings.ProgramDataDirectory);
-            await File.WriteAllBytesAsync(tmp, ProtectPayloadForTest(payload)).ConfigureAwait(false);
+            await File.WriteAllBytesAsync(tmp, ProtectPayload(payload)).ConfigureAwait(false);
             File.Move(tmp, Path, overwrite: true);
         }
         finally
@@ -106,8 +106,8 @@ public sealed class SharedSettingsManager
         if (s.ComputeExpectedSha() != s.Sha) throw new SharedSettingsException(SharedSettingsErrorKind.FailedIntegrityCheck);
     }
 
-    /// <summary>Wraps an encoded payload the way <see cref="ExportAsync"/> does.</summary>
-    public static byte[] ProtectPayloadForTest(string base64) =>
+    /// <summary>Wraps an encoded payload as shared.dat stores it; <see cref="UnprotectPayload"/> undoes it.</summary>
+    public static byte[] ProtectPayload(string base64) =>
         ProtectedData.Protect(Encoding.UTF8.GetBytes(base64), Entropy, DataProtectionScope.LocalMachine);
 
     internal static string UnprotectPayload(byte[] wrapped) =>

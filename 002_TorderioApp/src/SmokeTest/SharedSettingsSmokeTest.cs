@@ -193,7 +193,7 @@ public static class SharedSettingsSmokeTest
         Directory.CreateDirectory(Path.GetDirectoryName(SharedSettingsManager.Path)!);
         // Production-realistic plant: raw DPAPI with the app's own keys.
         File.WriteAllBytes(SharedSettingsManager.Path,
-            SharedSettingsManager.ProtectPayloadForTest(tampered64));
+            SharedSettingsManager.ProtectPayload(tampered64));
         Out("Wrote TAMPERED (bad SHA) shared.dat to " + SharedSettingsManager.Path);
         Out("A running app's watcher should report sharedSettingsFileTamper (FailedIntegrityCheck) within ~1s,");
         Out("then a registered profile rewrites the file.");

@@ -25,7 +25,7 @@ public class SharedSettingsTests
         var payload = SharedSettings.Build("a@example.com", "pc", uuid, "u", "p", "k", "alt", "card", false).Encode();
         var edited = Convert.ToBase64String(Encoding.UTF8.GetBytes(
             Encoding.UTF8.GetString(Convert.FromBase64String(payload)).Replace("\"pc\"", "\"other\"")));
-        File.WriteAllBytes(SharedSettingsManager.Path, SharedSettingsManager.ProtectPayloadForTest(edited));
+        File.WriteAllBytes(SharedSettingsManager.Path, SharedSettingsManager.ProtectPayload(edited));
         Assert.Equal(SharedSettingsImportOutcome.Invalid, await SharedSettingsManager.Shared.ImportAsync());
 
         File.WriteAllBytes(SharedSettingsManager.Path, Encoding.UTF8.GetBytes("not wrapped by this machine"));
